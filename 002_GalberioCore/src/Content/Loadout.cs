@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Galberio.Core.Battle;
+using Galberio.Core.Contracts;
+using Galberio.Core.Model;
+using Galberio.Core.Moves;
+using Galberio.Core.Passives;
+
+namespace Galberio.Core.Content;
+
+/// <summary>
+/// All battle entry flows through this class: the builders are
+/// public and the passive loadout is resolved here, in one place.
+/// This is pure content assembly.
+/// </summary>
+public static class Loadout
+{
+    /// <summary>
+    /// Per-canonical-line {ability, item} pairs, keyed by the id of
+    /// the line's final species. Every earlier stage of a line shares
+    /// the final's pair (see <see cref="ByLine"/>).
+    /// </summary>
+    public static readonly IReadOnlyDictionary<int, (AbilityId Ability, ItemId Item)> ForSpecies =
+        new Dictionary<int, (AbilityId, ItemId)>
+        {
+            [1] = (M0Passives.Ferocity, M0Passives.LifelineCord),
+            [2] = (M0Passives.Quickening, M0Passives.Bloodstone),
+            [3] = (M0Passives.Purity, M0Passives.Vitalroot),
+            [4] = (M0Passives.Stonehide, M0Passives.Warhand),
+            [5] = (M0Passives.Menace, M0Passives.Vitalroot),
+            [6] = (M0Passives.Frostward, M0Passives.Wardstone),
+            [7] = (M0Passives.Untethered, M0Passives.Vitalroot),
+            [8] = (M0Passives.Quickening, M0Passives.LifelineCord),
+            [9] = (M0Passives.Ferocity, M0Passives.LifelineCord),
+            [10] = (M0Passives.Menace, M0Passives.Bloodstone),
+            [11] = (M0Passives.Untethered, M0Passives.Windstep),
+            [12] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+
+            [38] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [40] = (M0Passives.Purity, M0Passives.Windstep),
+            [42] = (M0Passives.Ferocity, M0Passives.Warhand),
+            [44] = (M0Passives.Menace, M0Passives.Wardstone),
+            [53] = (M0Passives.Stonehide, M0Passives.Warhand),
+            [56] = (M0Passives.Quickening, M0Passives.LifelineCord),
+            [59] = (M0Passives.Frostward, M0Passives.Vitalroot),
+            [61] = (M0Passives.Ferocity, M0Passives.Bloodstone),
+            [64] = (M0Passives.Untethered, M0Passives.Windstep),
+            [67] = (M0Passives.Menace, M0Passives.Vitalroot),
+            [70] = (M0Passives.Purity, M0Passives.Wardstone),
+            [72] = (M0Passives.Quickening, M0Passives.Purebrand),
+            [75] = (M0Passives.Ferocity, M0Passives.Warhand),
+            [78] = (M0Passives.Purity, M0Passives.Vitalroot),
+            [81] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [83] = (M0Passives.Quickening, M0Passives.Bloodstone),
+            [86] = (M0Passives.Quickening, M0Passives.Windstep),
+            [89] = (M0Passives.Menace, M0Passives.Warhand),
+            [92] = (M0Passives.Untethered, M0Passives.Wardstone),
+            [95] = (M0Passives.Frostward, M0Passives.Purebrand),
+            [98] = (M0Passives.Quickening, M0Passives.Windstep),
+            [101] = (M0Passives.Menace, M0Passives.Bloodstone),
+            [104] = (M0Passives.Quickening, M0Passives.LifelineCord),
+            [107] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [110] = (M0Passives.Ferocity, M0Passives.Warhand),
+            [113] = (M0Passives.Untethered, M0Passives.Purebrand),
+            [116] = (M0Passives.Purity, M0Passives.Wardstone),
+            [119] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [122] = (M0Passives.Quickening, M0Passives.Bloodstone),
+            [125] = (M0Passives.Frostward, M0Passives.Wardstone),
+            [128] = (M0Passives.Untethered, M0Passives.Windstep),
+            [130] = (M0Passives.Menace, M0Passives.Vitalroot),
+            [133] = (M0Passives.Ferocity, M0Passives.LifelineCord),
+            [136] = (M0Passives.Ferocity, M0Passives.Warhand),
+            [139] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [142] = (M0Passives.Purity, M0Passives.Purebrand),
+            [45] = (M0Passives.Stonehide, M0Passives.Warhand),
+            [46] = (M0Passives.Quickening, M0Passives.LifelineCord),
+            [47] = (M0Passives.Frostward, M0Passives.Wardstone),
+            [48] = (M0Passives.Ferocity, M0Passives.Bloodstone),
+            [49] = (M0Passives.Untethered, M0Passives.Windstep),
+            [50] = (M0Passives.Purity, M0Passives.Vitalroot),
+
+            [143] = (M0Passives.Frostward, M0Passives.Wardstone),
+            [144] = (M0Passives.Ferocity, M0Passives.Warhand),
+            [145] = (M0Passives.Purity, M0Passives.Vitalroot),
+            [146] = (M0Passives.Menace, M0Passives.Bloodstone),
+            [147] = (M0Passives.Quickening, M0Passives.Windstep),
+            [148] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [149] = (M0Passives.Untethered, M0Passives.LifelineCord),
+            [150] = (M0Passives.Frostward, M0Passives.Purebrand),
+        };
+
+    private static readonly IReadOnlyDictionary<int, (AbilityId Ability, ItemId Item)> ByLine = ResolveLines();
+
+    /// <summary>
+    /// Builds the table once, at type initialization, from the evolution rows of M0Roster.All. A
+    /// row whose final species has no entry in ForSpecies is left out, so TryFor returns false for
+    /// every stage of that line.
+    /// </summary>
+    private static Dictionary<int, (AbilityId, ItemId)> ResolveLines()
+    {
+        var map = new Dictionary<int, (AbilityId, ItemId)>();
+        foreach (var row in EvolutionLine.Resolve(M0Roster.All))
+        {
+            Species s = row.Species;
+            // Follows EvolvesTo until a species has none, so a baby maps straight to the final's
+            // pair rather than to its middle stage's. The walk does not end if an evolution chain
+            // ever loops back on itself.
+            while (s.EvolvesTo is { } r)
+                s = M0Roster.Get(r.Into); // baby and every middle stage share the final's pair
+            // Only final species are looked up here. An entry in ForSpecies for an earlier stage
+            // is never matched this way, because the walk never stops on a species that still
+            // evolves.
+            if (ForSpecies.TryGetValue(s.Id.Value, out var e))
+                map[row.Species.Id.Value] = e;
+        }
+
+        return map;
+    }
+
+    /// <summary>The line's {ability, item}; false for species with no loadout entry.</summary>
+    public static bool TryFor(Species species, out (AbilityId Ability, ItemId Item) loadout)
+    {
+        return ByLine.TryGetValue(species.Id.Value, out loadout);
+    }
+
+    /// <summary>
+    /// The line's passive effects (ability + item composed), or empty
+    /// when the line has no loadout entry.
+    /// </summary>
+    public static IReadOnlyList<PassiveEffect> PassivesFor(Species species)
+    {
+        // Unlike the sheet overload, this one uses the line's own item.
+        return TryFor(species, out var e) ? Passives(e.Ability, e.Item) : Array.Empty<PassiveEffect>();
+    }
+
+    /// <summary>
+    /// Sheet path: the line's ability with the sheet entry's item, or
+    /// no item when the entry carries none; empty when the line has
+    /// no loadout entry.
+    /// </summary>
+    public static IReadOnlyList<PassiveEffect> PassivesFor(Species species, ItemId? item)
+    {
+        if (!TryFor(species, out var e))
+            return Array.Empty<PassiveEffect>();
+
+        // A sheet entry with no item gets NoItem, so the line's item from ForSpecies is not used
+        // on this path. Only the ability comes from the line.
+        return Passives(e.Ability, item ?? M0Passives.NoItem);
+    }
+
+    private static IReadOnlyList<PassiveEffect> Passives(AbilityId ability, ItemId item)
+    {
+        var passives = new List<PassiveEffect>();
+        // Ability effects go in before item effects. The list keeps that order for whatever reads
+        // it.
+        passives.AddRange(M0Passives.GetAbility(ability).Effects);
+        passives.AddRange(M0Passives.GetItem(item).Effects);
+        return passives;
+    }
+
+    /// <summary>
+    /// One base species + its points line → a battle combatant at
+    /// level <paramref name="level"/>. Moves come off the learnset in
+    /// authored order, capped at 4. The passive loadout is resolved
+    /// here, the single internal path.
+    /// </summary>
+    public static BattleCreature Combatant(Species species, StatBlock points, IMoveLookup lookup, int level)
+    {
+        var stats = StatCalculator.ComputeAll(species.BaseStats, points, level);
+        // Takes the first four learnset entries in their order. A species with an empty learnset
+        // yields a combatant with no moves.
+        int n = Math.Min(4, species.Learnset.Count);
+        var moves = new MoveId[n];
+        var pp = new int[n];
+
+        for (int i = 0; i < n; i++)
+        {
+            moves[i] = species.Learnset[i].Move;
+            // Each move starts with the full Pp its lookup gives, one slot per move in the same
+            // order.
+            pp[i] = lookup.Get(moves[i]).Pp;
+        }
+
+        return new BattleCreature(
+            new CreatureId(Guid.NewGuid()),
+            species.Id, species.Name, level,
+            species.Type1, species.Type2,
+            stats, moves, pp, stats.Hp,
+            passives: PassivesFor(species));
+    }
+
+    /// <summary>
+    /// One sheet entry → a combatant at level <paramref name="level"/>.
+    /// The sheet's own moves and points build the creature; its item
+    /// (if any) joins the line's ability.
+    /// </summary>
+    public static BattleCreature Combatant(SheetEntry entry, Species species, IMoveLookup lookup, int level)
+    {
+        var stats = StatCalculator.ComputeAll(species.BaseStats, entry.Points, level);
+        // The sheet's move list is used as it stands, with no cap at four here, unlike the
+        // learnset path.
+        var moves = new MoveId[entry.Moves.Count];
+        var pp = new int[entry.Moves.Count];
+
+        for (int i = 0; i < moves.Length; i++)
+        {
+            moves[i] = entry.Moves[i];
+            pp[i] = lookup.Get(moves[i]).Pp;
+        }
+
+        return new BattleCreature(
+            new CreatureId(Guid.NewGuid()),
+            species.Id, species.Name, level,
+            species.Type1, species.Type2,
+            stats, moves, pp, stats.Hp,
+            passives: PassivesFor(species, entry.Item));
+    }
+
+    /// <summary>A sheet → a resolved side (leader = 0, order preserved).</summary>
+    public static BattleSide Side(TeamSheet sheet, Func<SpeciesId, Species> species, IMoveLookup lookup, int level)
+    {
+        var party = new BattleCreature[sheet.Party.Count];
+
+        for (int i = 0; i < sheet.Party.Count; i++)
+        {
+            var entry = sheet.Party[i];
+            // The caller's function resolves each entry's species. Party order follows the sheet,
+            // so index 0 is the leader.
+            party[i] = Combatant(entry, species(entry.Species), lookup, level);
+        }
+
+        return new BattleSide(party);
+    }
+
+    /// <summary>A team of species + a points-per-species function → a side.</summary>
+    public static BattleSide Side(IReadOnlyList<Species> team, Func<Species, StatBlock> points, IMoveLookup lookup, int level)
+    {
+        var party = new BattleCreature[team.Count];
+
+        for (int i = 0; i < team.Count; i++)
+            party[i] = Combatant(team[i], points(team[i]), lookup, level);
+
+        return new BattleSide(party);
+    }
+}
