@@ -238,7 +238,7 @@ namespace Galberio.Presentation
         private static string Note(Effectiveness e) => e switch
         {
             Effectiveness.SuperEffective => "It's super effective!",
-            Effectiveness.Effective => null,
+            Effectiveness.Neutral => null,
             Effectiveness.NotVeryEffective => "It's not very effective...",
             Effectiveness.Resisted => "It barely scratched it...",
             Effectiveness.Devastating => "It's devastating!",
@@ -249,9 +249,9 @@ namespace Galberio.Presentation
         {
             StatusId.Burn => "was burned",
             StatusId.Poison => "was poisoned",
-            StatusId.Paralyze => "was paralysed",
+            StatusId.Paralysis => "was paralysed",
             StatusId.Sleep => "fell asleep",
-            StatusId.Freeze => "was frozen over",
+            StatusId.Rime => "was frozen over",
             _ => "was afflicted with " + status,
         };
 
@@ -260,8 +260,8 @@ namespace Galberio.Presentation
             StatId.Hp => "health",
             StatId.Attack => "Attack",
             StatId.Defense => "Defence",
-            StatId.SpecialAttack => "Sp. Attack",
-            StatId.SpecialDefense => "Sp. Defence",
+            StatId.SpAttack => "Sp. Attack",
+            StatId.SpDefense => "Sp. Defence",
             StatId.Speed => "Speed",
             _ => stat.ToString(),
         };
@@ -285,11 +285,11 @@ namespace Galberio.Presentation
             var mine = ended.Winner == View.Me;
             return ended.Reason switch
             {
-                EndReason.Surrender => mine ? "The opponent gave up." : "You gave up.",
+                EndReason.Forfeit => mine ? "The opponent gave up." : "You gave up.",
                 EndReason.Timeout => mine ? "The opponent ran out of time." : "You ran out of time.",
                 EndReason.Disconnect => mine ? "The opponent left." : "You lost the connection.",
-                EndReason.HpRule => mine ? "Time ran out — you were ahead." : "Time ran out — you were behind.",
-                EndReason.Sealed => mine ? "The seal held. It is yours." : "It got away — caught by the other side.",
+                EndReason.TurnLimit => mine ? "Time ran out — you were ahead." : "Time ran out — you were behind.",
+                EndReason.Caught => mine ? "The seal held. It is yours." : "It got away — caught by the other side.",
                 _ => mine ? "You win!" : "You lose.",
             };
         }

@@ -27,7 +27,7 @@ namespace Galberio.Presentation
         /// <summary>
         /// Only two sides exist, so the foe is whichever side is not Me.
         /// </summary>
-        public Side Foe => Me == Side.Left ? Side.Right : Side.Left;
+        public Side Foe => Me == Side.A ? Side.B : Side.A;
 
         public int Turn { get; internal set; }
 

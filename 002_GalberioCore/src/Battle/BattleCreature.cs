@@ -15,6 +15,12 @@ namespace Galberio.Core.Battle
         IReadOnlyList<PassiveEffect> Passives,
         bool LethalHitSurvived = false)
     {
+        /// <summary>A creature entering a battle: no status, no sleep, no stages.</summary>
+        public BattleCreature(CreatureId id, SpeciesId species, string name, int level, TypeId type1, TypeId? type2,
+            StatBlock stats, IReadOnlyList<MoveId> moves, IReadOnlyList<int> movePp, int currentHp,
+            IReadOnlyList<PassiveEffect> passives)
+            : this(id, species, name, level, type1, type2, stats, moves, movePp, currentHp, null, 0, StageBlock.None, passives) { }
+
         public int MaxHp => Stats.Hp;
         public bool HasPp(int moveIndex) => MovePp[moveIndex] > 0;
         // Once every move is out of PP, any valid move index may still be chosen.

@@ -7,6 +7,9 @@ namespace Galberio.Core.Battle;
 public sealed record BattleSide(IReadOnlyList<BattleCreature> Team, int ActiveIndex, int TimeoutCount)
 {
     public const int TeamSize = 3;
+
+    public BattleSide(IReadOnlyList<BattleCreature> team, int activeIndex = 0) : this(team, activeIndex, 0) { }
+
     public BattleCreature Active => Team[ActiveIndex];
     /// <summary>
     /// An empty team counts as lost, since All is true when there are no elements.

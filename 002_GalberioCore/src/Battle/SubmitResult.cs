@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Galberio.Core.Contracts;
-using Galberio.Core.Determinism;
 
 namespace Galberio.Core.Battle;
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Galberio.Core.Contracts;
 
 namespace Galberio.Core.Model;
@@ -22,3 +23,15 @@ public readonly record struct LearnEntry(int Level, MoveId Move);
 /// How a creature evolves: into another species, from a minimum level.
 /// </summary>
 public readonly record struct EvolutionRule(SpeciesId Into, int MinLevel);
+
+/// <summary>One kind of creature: its types, base stats, the moves it learns, and what it becomes.</summary>
+public sealed record Species(
+    SpeciesId Id,
+    string Name,
+    TypeId Type1,
+    TypeId? Type2,
+    StatBlock BaseStats,
+    IReadOnlyList<LearnEntry> Learnset,
+    EvolutionRule? EvolvesTo,
+    int CatchRate,
+    Rarity Rarity);

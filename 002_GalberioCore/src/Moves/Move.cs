@@ -6,8 +6,11 @@ namespace Galberio.Core.Moves;
 /// <summary>
 /// An immutable move definition. Two moves are equal when their <see cref="Id"/> is equal.
 /// </summary>
-public sealed record Move(MoveId Id, string Name, TypeId Type, MoveCategory Category, int Power, int Accuracy, int Pp, int Priority, IReadOnlyList<MoveEffect> Effects, bool Typeless = false)
+public sealed record Move(MoveId Id, string Name, TypeId Type, MoveCategory Category, int Power, int Accuracy, int Pp, int Priority, IReadOnlyList<MoveEffect>? Effects = null, bool Typeless = false, bool SelfFaintsOnHit = false)
 {
+    /// <summary>A move written with no effects has an empty list, never null.</summary>
+    public IReadOnlyList<MoveEffect> Effects { get; init; } = Effects ?? [];
+
     /// <summary>
     /// An accuracy of 0 marks a move for which CanMiss is false, not a zero hit chance, so 0..100
     /// is valid.
