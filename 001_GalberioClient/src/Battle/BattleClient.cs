@@ -49,7 +49,7 @@ namespace Galberio.Client.Battle
         /// <summary>Battaglia e turno da riportare in ogni comando: il server rifiuta chi arriva in ritardo.</summary>
         private BattleId Battle => _narrator?.View.Battle ?? default;
         private int Turn => _narrator?.View.Turn ?? 0;
-        private BattlePhase Phase => _narrator?.View.Phase ?? BattlePhase.Start;
+        private BattlePhase Phase => _narrator?.View.Phase ?? BattlePhase.TeamPreview;
 
         /// <summary>La partita e' finita o non e' potuta partire; scatta una volta sola.</summary>
         public event Action Finished;
@@ -203,7 +203,7 @@ namespace Galberio.Client.Battle
             }
 
             // Cade una partita non ancora finita: chi ascolta lo sente e chiude. Non se e' gia' finita.
-            if (!_over) Post(socket, new Refused(RejectReason.GameOver));
+            if (!_over) Post(socket, new Refused(RejectReason.BattleOver));
         }
 
         // Solo la socket in corso scrive nella coda: una lettura di una partita lasciata non finisce in
@@ -271,14 +271,14 @@ namespace Galberio.Client.Battle
                     Joined?.Invoke();
 
                     // Subito la scelta di chi scende in campo per primo.
-                    screen.AskSlot("Chi mandi per primo?", offerInactive: false);
+                    screen.AskSlot("Chi mandi per primo?", canGoBack: false);
                     break;
 
                 case Refused refused:
                     screen.Say(Explain(refused.Reason));
 
                     // L'unica che non si ritenta e' fine partita; le altre vogliono una scelta da rifare.
-                    if (refused.Reason == RejectReason.GameOver) { Done(); break; }
+                    if (refused.Reason == RejectReason.BattleOver) { Done(); break; }
                     AskWhatIsNeeded();
                     break;
 
@@ -309,9 +309,9 @@ namespace Galberio.Client.Battle
             {
                 // AskSlot is the same prompt Matched opens, so a rejected lead choice is asked
                 // again.
-                case BattlePhase.Start: screen.AskSlot("Chi mandi per primo?", offerInactive: false); break;
-                case BattlePhase.Faint: screen.AskSlot("Chi mandi al suo posto?", offerInactive: false); break;
-                case BattlePhase.Turn: screen.AskAction(); break;
+                case BattlePhase.TeamPreview: screen.AskSlot("Chi mandi per primo?", canGoBack: false); break;
+                case BattlePhase.ForcedSwitch: screen.AskSlot("Chi mandi al suo posto?", canGoBack: false); break;
+                case BattlePhase.AwaitingActions: screen.AskAction(); break;
             }
         }
 
@@ -323,7 +323,7 @@ namespace Galberio.Client.Battle
         /// Faint.
         /// </summary>
         private void OnSlot(int slot)
-            => Send(Phase == BattlePhase.Start
+            => Send(Phase == BattlePhase.TeamPreview
                 ? new ChooseLead(Battle, Turn, slot)
                 : new SwitchTo(Battle, Turn, slot));
 
@@ -331,11 +331,11 @@ namespace Galberio.Client.Battle
 
         private static string Explain(RejectReason reason) => reason switch
         {
-            RejectReason.MoveExhausted => "Quella mossa e' esaurita.",
-            RejectReason.NotAvailable => "Quella e' gia' in campo, o e' KO.",
+            RejectReason.IllegalMove => "Quella mossa e' esaurita.",
+            RejectReason.IllegalSlot => "Quella e' gia' in campo, o e' KO.",
             RejectReason.WrongPhase => "Non e' quello che serve adesso.",
-            RejectReason.StaleTurn => "Quel turno e' gia' passato.",
-            RejectReason.GameOver => "La partita e' finita.",
+            RejectReason.WrongTurn => "Quel turno e' gia' passato.",
+            RejectReason.BattleOver => "La partita e' finita.",
             _ => reason.ToString(),
         };
     }

@@ -268,7 +268,7 @@ namespace Galberio.Client.Battle
         }
 
         /// <summary>Asks which creature to put in — to start with, or after one falls.</summary>
-        public void AskSlot(string prompt, bool canGoBack)
+        public void AskSlot(string prompt, bool canGoBack = false)
         {
             if (_view == null) return;
 

@@ -119,7 +119,7 @@ namespace Galberio.Client.Zone
             {
                 // A faint leaves the battle waiting on a slot choice, which has to be settled
                 // before the next turn.
-                if (_state.Phase == BattlePhase.ChooseSlot) { yield return Replace(); }
+                if (_state.Phase == BattlePhase.ForcedSwitch) { yield return Replace(); }
                 else { yield return Turn(); }
             }
             yield return Close(enemy);
@@ -209,7 +209,7 @@ namespace Galberio.Client.Zone
             // Written back before a catch is added, so the indexes still match the party that
             // fought.
             for (int i = 0; i < _health.Count; i++) { _health[i] = _state[Side.A].Team[i].CurrentHp; }
-            if (_state.Reason == EndReason.Captured)
+            if (_state.Reason == EndReason.Caught)
             {
                 // The catch joins at full health, and its _health slot is added before HealLast
                 // fills it.

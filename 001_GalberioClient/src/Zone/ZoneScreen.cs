@@ -197,8 +197,8 @@ public sealed class ZoneScreen : MonoBehaviour
     private static Color32 Colour(TileKind kind) => kind switch
     {
         TileKind.Path => new Color32(216, 192, 136, 255),
-        TileKind.Grass => new Color32(120, 192, 96, 255),
-        TileKind.Tall => new Color32(60, 140, 60, 255),
+        TileKind.Ground => new Color32(120, 192, 96, 255),
+        TileKind.Grass => new Color32(60, 140, 60, 255),
         TileKind.Water => new Color32(88, 136, 208, 255),
         _ => new Color32(28, 80, 44, 255),
     };
@@ -278,7 +278,7 @@ public sealed class ZoneScreen : MonoBehaviour
                 int sign = 0;
                 // Later layers win, so a grass cell near both water and path wears whichever of
                 // those comes last in Layers.
-                if (cell == TileKind.Grass)
+                if (cell == TileKind.Ground)
                 {
                     for (int i = 0; i < art.Layers.Length; i++)
                     {
@@ -325,7 +325,7 @@ public sealed class ZoneScreen : MonoBehaviour
     }
 
     /// <summary>
-    /// Stamps a tuft on every <see cref="TileKind.Tall"/> cell, picked and jittered by a
+    /// Stamps a tuft on every <see cref="TileKind.Grass"/> cell, picked and jittered by a
     /// couple of pixels from a seed of the zone's own; the jitter is dropped where the cell
     /// is not surrounded by tall grass.
     /// </summary>
@@ -352,7 +352,7 @@ public sealed class ZoneScreen : MonoBehaviour
             int row = zone.Height - 1 - y;
             for (int x = 0; x < zone.Width; x++)
             {
-                if (Kind(zone, x, y) != TileKind.Tall)
+                if (Kind(zone, x, y) != TileKind.Grass)
                 {
                     continue;
                 }
@@ -385,7 +385,7 @@ public sealed class ZoneScreen : MonoBehaviour
         {
             for (int ox = -1; ox <= 1; ox++)
             {
-                if (Kind(zone, x + ox, y + oy) != TileKind.Tall)
+                if (Kind(zone, x + ox, y + oy) != TileKind.Grass)
                 {
                     return false;
                 }
@@ -420,7 +420,7 @@ public sealed class ZoneScreen : MonoBehaviour
             int row = zone.Height - 1 - y;
             for (int x = 0; x < zone.Width; x++)
             {
-                if (Kind(zone, x, y) != TileKind.Grass)
+                if (Kind(zone, x, y) != TileKind.Ground)
                 {
                     continue;
                 }
@@ -494,7 +494,7 @@ public sealed class ZoneScreen : MonoBehaviour
             for (int ox = 0; ox < 2; ox++)
             {
                 // At, not Kind, is used here, since Kind calls back into grove checks.
-                if (At(zone, x + ox, y + oy) != TileKind.Grove)
+                if (At(zone, x + ox, y + oy) != TileKind.Blocked)
                 {
                     return false;
                 }
@@ -507,7 +507,7 @@ public sealed class ZoneScreen : MonoBehaviour
             for (int ox = -1; ox <= 2; ox++)
             {
                 bool inside = ox >= 0 && ox <= 1 && oy >= 0 && oy <= 1;
-                if (!inside && At(zone, x + ox, y + oy) == TileKind.Grove)
+                if (!inside && At(zone, x + ox, y + oy) == TileKind.Blocked)
                 {
                     return false;
                 }
@@ -582,13 +582,13 @@ public sealed class ZoneScreen : MonoBehaviour
     }
 
     private static TileKind Kind(ZoneDefinition zone, int x, int y)
-        => Grove(zone, x, y) ? TileKind.Grass : At(zone, x, y);
+        => Grove(zone, x, y) ? TileKind.Ground : At(zone, x, y);
 
     /// <summary>
     /// The kind of a cell, reading anything off the grid as a grove.
     /// </summary>
     private static TileKind At(ZoneDefinition zone, int x, int y)
-        => zone.Map.InBounds(x, y) ? zone.Map.At(x, y) : TileKind.Grove;
+        => zone.Map.InBounds(x, y) ? zone.Map.At(x, y) : TileKind.Blocked;
 
     /// <summary>
     /// No bounds checks: from and the cell must lie fully inside the sheet and the atlas.
