@@ -63,7 +63,9 @@ public sealed class Matchmaker
         if (account is null)
         {
             await me.Send(new Denied(DenyReason.BadTicket));
-            await Close(socket);
+            // The client closes when the player leaves the page: closing first would race its
+            // reader, which takes a close before the denial is shown for a battle that fell.
+            while (await Read(socket) is not null) { }
             return;
         }
         await me.Send(new Welcome(account.Handle));
@@ -142,11 +144,5 @@ public sealed class Matchmaker
             }
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { return null; }
-    }
-
-    private static async Task Close(WebSocket socket)
-    {
-        try { await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "denied", CancellationToken.None); }
-        catch (WebSocketException) { }
     }
 }

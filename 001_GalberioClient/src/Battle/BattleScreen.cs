@@ -285,8 +285,9 @@ namespace Galberio.Client.Battle
                 CreatureOnField c = team[i];
                 slotLabels[i].text = c.IsFainted ? $"{c.Name}\nKO" : $"{c.Name}\n{c.Hp}/{c.MaxHp}";
 
-                // The creature already out and any fainted one can be seen but not picked.
-                bool isOut = i == _view.Mine.ActiveIndex;
+                // The creature already out and any fainted one can be seen but not picked; before
+                // the leads are chosen nobody is out yet.
+                bool isOut = i == _view.Mine.ActiveIndex && _view.Phase != BattlePhase.TeamPreview;
                 slotButtons[i].interactable = !c.IsFainted && !isOut;
             }
 
