@@ -135,7 +135,7 @@ public sealed class Scene
         Set(screen, "moveButtons", moves);
         Set(screen, "moveLabels", labels);
         Set(screen, "switchButton", Button(name + ".switch", menu, "Cambia"));
-        Set(screen, "forfeitButton", Button(name + ".forfeit", menu, "Resa"));
+        Set(screen, "forfeitButton", Button(name + ".forfeit", menu, ""));
         Set(screen, "sealButton", Button(name + ".seal", menu, "Sigillo"));
 
         var slots = Make(name + ".slots", go);

@@ -90,9 +90,9 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public T GetComponentInChildren<T>() where T : class
+        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class
         {
-            var found = GetComponentsInChildren<T>();
+            var found = GetComponentsInChildren<T>(includeInactive);
             return found.Length > 0 ? found[0] : null;
         }
     }

@@ -250,7 +250,7 @@ namespace Galberio.Client.Battle
 
             if (forfeitButton != null)
             {
-                TextMeshProUGUI label = forfeitButton.GetComponentInChildren<TextMeshProUGUI>();
+                TextMeshProUGUI label = forfeitButton.GetComponentInChildren<TextMeshProUGUI>(includeInactive: true);
                 if (label != null) label.text = IsHunt ? "Fuggi" : "Resa";
             }
 
