@@ -124,31 +124,17 @@ public sealed class Scene
         Set(screen, "message", Text(name + ".message", go));
 
         var menu = Make(name + ".menu", go);
-        var moves = new Button[4];
-        var labels = new TextMeshProUGUI[4];
-        for (int i = 0; i < 4; i++)
-        {
-            moves[i] = Button($"{name}.move{i + 1}", menu, "");
-            labels[i] = moves[i].GetComponentInChildren<TextMeshProUGUI>();
-        }
         Set(screen, "menuPanel", menu);
-        Set(screen, "moveButtons", moves);
-        Set(screen, "moveLabels", labels);
+        Set(screen, "moveButtons", Buttons(name + ".move", menu, 4, out var moveLabels));
+        Set(screen, "moveLabels", moveLabels);
         Set(screen, "switchButton", Button(name + ".switch", menu, "Cambia"));
         Set(screen, "forfeitButton", Button(name + ".forfeit", menu, ""));
         Set(screen, "sealButton", Button(name + ".seal", menu, "Sigillo"));
 
         var slots = Make(name + ".slots", go);
-        var slotButtons = new Button[3];
-        var slotLabels = new TextMeshProUGUI[3];
-        for (int i = 0; i < 3; i++)
-        {
-            slotButtons[i] = Button($"{name}.slot{i + 1}", slots, "");
-            slotLabels[i] = slotButtons[i].GetComponentInChildren<TextMeshProUGUI>();
-        }
         Set(screen, "slotPanel", slots);
         Set(screen, "slotPrompt", Text(name + ".slotPrompt", slots));
-        Set(screen, "slotButtons", slotButtons);
+        Set(screen, "slotButtons", Buttons(name + ".slot", slots, 3, out var slotLabels));
         Set(screen, "slotLabels", slotLabels);
         Set(screen, "slotBackButton", Button(name + ".back", slots, "Indietro"));
         Set(screen, "art", ScriptableObject.CreateInstance<CreatureArt>());
@@ -260,6 +246,19 @@ public sealed class Scene
         var button = Make(name, parent).AddComponent<Button>();
         Text(name + ".label", button.gameObject).text = label;
         return button;
+    }
+
+    /// <summary>Buttons named prefix1, prefix2, ..., with their labels.</summary>
+    private Button[] Buttons(string prefix, GameObject parent, int count, out TextMeshProUGUI[] labels)
+    {
+        var buttons = new Button[count];
+        labels = new TextMeshProUGUI[count];
+        for (int i = 0; i < count; i++)
+        {
+            buttons[i] = Button($"{prefix}{i + 1}", parent, "");
+            labels[i] = buttons[i].GetComponentInChildren<TextMeshProUGUI>();
+        }
+        return buttons;
     }
 
     /// <summary>Sets a serialized field, private or not, as the scene file would.</summary>

@@ -22,11 +22,12 @@ public sealed class Matchmaker
     /// <summary>The level every ranked creature fights at.</summary>
     public const int RankedLevel = 50;
 
-    private readonly Dictionary<string, TeamSheet> _teams;
+    private readonly Func<string, TeamSheet> _teamOf;
     private readonly object _gate = new();
     private Player _waiting;
 
-    public Matchmaker(Dictionary<string, TeamSheet> teams) => _teams = teams;
+    /// <param name="teamOf">The team an account saved, or null.</param>
+    public Matchmaker(Func<string, TeamSheet> teamOf) => _teamOf = teamOf;
 
     private sealed class Player(WebSocket socket, Account account)
     {
@@ -113,8 +114,7 @@ public sealed class Matchmaker
     /// <summary>The account's saved team when it keeps the rules, else the roster's first three species.</summary>
     private BattleSide SideOf(Account account)
     {
-        TeamSheet sheet;
-        lock (_teams) _teams.TryGetValue(account.Id, out sheet);
+        var sheet = _teamOf(account.Id);
         if (sheet is { Party.Count: > 0 } && GameServer.Problems(sheet).Count == 0)
             return Loadout.Side(sheet, M0Roster.Get, M0Moves.Instance, RankedLevel);
         return Loadout.Side(M0Roster.All.Take(BattleSide.TeamSize).ToList(), M0Roster.SuggestedPoints, M0Moves.Instance, RankedLevel);

@@ -47,8 +47,8 @@ public static class GameServer
         var accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         var tokens = new Dictionary<string, (Account Account, DateTimeOffset Expires)>();
         var teams = new Dictionary<string, TeamSheet>();
-        var battles = new Matchmaker(teams);
         var gate = new object();
+        var battles = new Matchmaker(id => { lock (gate) return teams.GetValueOrDefault(id); });
 
         Account Bearer(HttpRequest request)
         {
@@ -79,14 +79,15 @@ public static class GameServer
         app.MapPost("/account", async (HttpRequest request) =>
         {
             if (!AccountCodec.TryReadRegister(await Body(request), out var form, out _)) return Refuse(400, "bad_request");
+            Account account;
             lock (gate)
             {
                 if (accounts.ContainsKey(form.Email)) return Refuse(409, "email_taken");
                 if (accounts.Values.Any(a => string.Equals(a.Handle, form.Handle, StringComparison.OrdinalIgnoreCase))) return Refuse(409, "handle_taken");
                 var salt = RandomNumberGenerator.GetBytes(16);
-                accounts[form.Email] = new Account(Guid.NewGuid().ToString(), form.Email, form.Handle, salt, Hash(form.Password, salt));
+                account = accounts[form.Email] = new Account(Guid.NewGuid().ToString(), form.Email, form.Handle, salt, Hash(form.Password, salt));
             }
-            return Json(201, Grant(accounts[form.Email]));
+            return Json(201, Grant(account));
         });
 
         app.MapPost("/session", async (HttpRequest request) =>

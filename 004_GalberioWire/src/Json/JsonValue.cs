@@ -100,9 +100,8 @@ namespace Galberio.Wire.Json
         public T EnumOf<T>(string name) where T : struct, Enum
         {
             string text = Str(name);
-            // Only a declared name is taken: a number in a string is not a name.
-            if (Enum.TryParse(text, ignoreCase: false, out T value) && Enum.IsDefined(value) && !char.IsDigit(text[0]) && text[0] != '-')
-                return value;
+            // Only a declared name is taken, as written: a number in a string is not a name.
+            if (Enum.IsDefined(typeof(T), text)) return Enum.Parse<T>(text);
             throw new JsonException($"\"{name}\" has no {typeof(T).Name} called \"{text}\"");
         }
 
