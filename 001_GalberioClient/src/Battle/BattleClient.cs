@@ -319,8 +319,8 @@ namespace Galberio.Client.Battle
         private void OnMove(int index) => Send(new UseMove(Battle, Turn, index));
 
         /// <summary>
-        /// The slot means a lead in the Start phase and a switch in every other phase, including
-        /// Faint.
+        /// The slot means a lead in the TeamPreview phase and a switch in every other phase,
+        /// including ForcedSwitch.
         /// </summary>
         private void OnSlot(int slot)
             => Send(Phase == BattlePhase.TeamPreview
