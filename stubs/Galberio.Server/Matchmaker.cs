@@ -64,9 +64,8 @@ public sealed class Matchmaker
         if (account is null)
         {
             await me.Send(new Denied(DenyReason.BadTicket));
-            // The client closes when the player leaves the page: closing first would race its
-            // reader, which takes a close before the denial is shown for a battle that fell.
-            while (await Read(socket) is not null) { }
+            try { await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "denied", CancellationToken.None); }
+            catch (WebSocketException) { }
             return;
         }
         await me.Send(new Welcome(account.Handle));

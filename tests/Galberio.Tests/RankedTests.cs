@@ -99,6 +99,8 @@ public class RankedTests
         Signed.Resume("sconosciuto", "nessuno");
         scene.Device.Show(page);
         Harness.Until(() => scene.Read("battle.message") == "Il tuo accesso e' scaduto.\nEsci e accedi di nuovo.");
+        for (int i = 0; i < 10; i++) Loop.Step(0.1f);
+        Assert.Equal("Il tuo accesso e' scaduto.\nEsci e accedi di nuovo.", scene.Read("battle.message"));
 
         var inbox = (ConcurrentQueue<ServerMessage>)typeof(BattleClient).GetField("_inbox", BindingFlags.Instance | BindingFlags.NonPublic)
             .GetValue(scene.Find<BattleClient>("classificata"));

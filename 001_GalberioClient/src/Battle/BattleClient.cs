@@ -274,6 +274,11 @@ namespace Galberio.Client.Battle
                     screen.AskSlot("Chi mandi per primo?", canGoBack: false);
                     break;
 
+                // The reader posts the end of a battle when the socket closes; by the time it is read
+                // here the battle may already be over, and its last line stays.
+                case Refused { Reason: RejectReason.BattleOver } when _over:
+                    break;
+
                 case Refused refused:
                     screen.Say(Explain(refused.Reason));
 

@@ -13,8 +13,6 @@ namespace Galberio.Wire.Json
     /// </summary>
     public sealed class JsonValue
     {
-        private static readonly IReadOnlyList<JsonValue> NoItems = Array.Empty<JsonValue>();
-
         private readonly string _text;
         private readonly double _number;
         private readonly bool _flag;
@@ -84,7 +82,7 @@ namespace Galberio.Wire.Json
         public IReadOnlyList<JsonValue> Items =>
             Kind == JsonKind.Array ? _items : throw new JsonException($"expected an array, found {Describe()}");
 
-        public IReadOnlyList<JsonValue> ItemsOf(string name) => Field(name, JsonKind.Array)._items ?? NoItems;
+        public IReadOnlyList<JsonValue> ItemsOf(string name) => Field(name, JsonKind.Array)._items;
 
         public string Str(string name) => Field(name, JsonKind.String)._text;
 
