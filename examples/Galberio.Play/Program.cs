@@ -48,22 +48,31 @@ public static class Program
 
         var clock = Stopwatch.StartNew();
         double last = 0;
-        float busyUntil = 0;
+        float busyUntil = 0, nextPress = 0;
         KeyControl held = null;
+        int steps = 0;
         string shown = null;
         for (bool running = true; running;)
         {
+            // A held key goes down for one frame a step, a step's time apart, so N steps walk N cells.
+            bool press = held is not null && Time.time >= nextPress;
+            if (press) held.Set(true);
             double now = clock.Elapsed.TotalSeconds;
             Loop.Step((float)(now - last));
             last = now;
-            if (held is not null && Time.time >= busyUntil) { held.Set(false); held = null; }
+            if (press)
+            {
+                held.Set(false);
+                nextPress = Time.time + 0.14f;
+                if (--steps <= 0) held = null;
+            }
 
             var screen = scene.Describe();
             if (screen != shown) Console.WriteLine("----\n" + (shown = screen));
 
             if (Time.time >= busyUntil && held is null)
             {
-                if (lines.TryTake(out var line)) running = Run(scene, line.Trim(), ref busyUntil, ref held, ref shown);
+                if (lines.TryTake(out var line)) running = Run(scene, line.Trim(), ref busyUntil, ref held, ref steps, ref shown);
                 else if (lines.IsCompleted) running = false;
             }
             Thread.Sleep(15);
@@ -71,7 +80,7 @@ public static class Program
         Loop.Reset();
     }
 
-    private static bool Run(Scene scene, string line, ref float busyUntil, ref KeyControl held, ref string shown)
+    private static bool Run(Scene scene, string line, ref float busyUntil, ref KeyControl held, ref int steps, ref string shown)
     {
         var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return true;
@@ -88,9 +97,8 @@ public static class Program
                 case "wait": busyUntil = Time.time + float.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture); break;
                 case "show": shown = null; break;
                 case "hold":
+                    steps = words.Length > 2 ? int.Parse(words[2]) : 1;
                     held = Key(words[1]);
-                    held.Set(true);
-                    busyUntil = Time.time + 0.14f * (words.Length > 2 ? int.Parse(words[2]) : 1) + 0.02f;
                     break;
                 case "image":
                     WritePng(scene.ZoneTexture, words[1]);

@@ -24,7 +24,7 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         private static readonly HttpClient Http = new(new SocketsHttpHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> _headers = new();
@@ -44,7 +44,6 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public long responseCode { get; private set; }
-        public string error { get; private set; }
 
         public void SetRequestHeader(string name, string value) => _headers[name] = value;
 
@@ -81,11 +80,9 @@ namespace UnityEngine.Networking
                 responseCode = (long)response.StatusCode;
                 if (downloadHandler is not null) downloadHandler.text = body;
                 result = responseCode >= 400 ? Result.ProtocolError : Result.Success;
-                error = result == Result.Success ? null : $"HTTP/1.1 {responseCode}";
             }
             catch (Exception problem) when (problem is HttpRequestException or OperationCanceledException)
             {
-                error = problem.Message;
                 result = Result.ConnectionError;
             }
         }

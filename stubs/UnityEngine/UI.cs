@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void Invoke() { foreach (var call in _calls.ToArray()) call(); }
     }
 
@@ -19,7 +18,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _calls = new();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (var call in _calls.ToArray()) call(arg0); }
     }
 }

@@ -1,13 +1,8 @@
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Galberio.Client;
-using Galberio.Client.Battle;
 using Galberio.Client.UI;
-using Galberio.Core.Contracts;
 using Galberio.Play;
-using Galberio.Wire;
 using UnityEngine;
 using Xunit;
 
@@ -51,7 +46,13 @@ public class RankedTests
         var said = new HashSet<string>();
         Harness.Until(() =>
         {
-            said.Add(one.Read("battle.message"));
+            foreach (var scene in new[] { one, two })
+            {
+                said.Add(scene.Read("battle.message"));
+                // Only the side whose creature fell is asked for a replacement.
+                if (scene.Shown("battle.slots") && scene.Read("battle.slotPrompt") == "Chi mandi al suo posto?")
+                    Assert.StartsWith("0/", scene.Read("battle.mine.hp"));
+            }
             Answer(one);
             Answer(two);
             return one.Read("note") == "B per uscire" && two.Read("note") == "B per uscire";
@@ -71,10 +72,16 @@ public class RankedTests
     }
 
     [Fact]
-    public void J5_a_forfeit_ends_the_battle_for_both()
+    public void J5_a_refusal_is_explained_over_the_choice_asked_again_and_a_forfeit_ends_the_battle_for_both()
     {
         using var run = new Harness();
         var (one, two) = Matched();
+        // A move pressed late, while the leads are being chosen: the server refuses it.
+        one.Find<UnityEngine.UI.Button>("battle.move1").onClick.Invoke();
+        Harness.Until(() => one.Read("battle.message") == "Non e' quello che serve adesso.");
+        for (int i = 0; i < 10; i++) Loop.Step(0.1f);
+        Assert.Equal("Non e' quello che serve adesso.", one.Read("battle.message"));
+        Assert.True(one.Shown("battle.slots"));
         Answer(one);
         Answer(two);
         Harness.Until(() => one.Shown("battle.forfeit"));
@@ -101,12 +108,6 @@ public class RankedTests
         Harness.Until(() => scene.Read("battle.message") == "Il tuo accesso e' scaduto.\nEsci e accedi di nuovo.");
         for (int i = 0; i < 10; i++) Loop.Step(0.1f);
         Assert.Equal("Il tuo accesso e' scaduto.\nEsci e accedi di nuovo.", scene.Read("battle.message"));
-
-        var inbox = (ConcurrentQueue<ServerMessage>)typeof(BattleClient).GetField("_inbox", BindingFlags.Instance | BindingFlags.NonPublic)
-            .GetValue(scene.Find<BattleClient>("classificata"));
-        inbox.Enqueue(new Refused(RejectReason.IllegalMove));
-        Loop.Step(0.1f);
-        Assert.Equal("Quella mossa e' esaurita.", scene.Read("battle.message"));
         scene.Click("B");
 
         Where.Server = Harness.DeadAddress();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Galberio.Client.Zone;
+using Galberio.Core.Battle;
 using Galberio.Core.Content;
 using Galberio.Core.Contracts;
 using Galberio.Core.Zones;
@@ -150,13 +151,15 @@ public class ZoneScreenTests
         Assert.Equal("Fuggi", scene.Read("hunt.forfeit.label"));
         foreach (var seal in seals.Keys.ToList()) seals[seal] = 0;
         scene.Click("hunt.seal");
+        Harness.Until(() => scene.Read("hunt.message") == "Non hai piu' sigilli.");
+        Assert.All(seals.Values, stock => Assert.Equal(0, stock));
         Harness.Until(() => scene.Shown("hunt.menu"));
         Assert.StartsWith("Cosa fa ", scene.Read("hunt.message"));
         foreach (var seal in seals.Keys.ToList()) seals[seal] = 99;
         Fight(scene, "hunt.forfeit");
         Assert.Single(scene.Hunt.Party);
 
-        bool caught = false, lost = false;
+        bool caught = false, switched = false, lost = false;
         for (int round = 0; round < 40 && !(caught && lost); round++)
         {
             if (caught) health[0] = 1;
@@ -164,6 +167,14 @@ public class ZoneScreenTests
             Encounter(scene);
             Harness.Until(() => scene.Shown("hunt.menu"), delta: 0.25f);
             if (health[0] > 0) Assert.Equal(carried, scene.Read("hunt.mine.hp"));
+            if (caught && !switched)
+            {
+                scene.Click("hunt.switch");
+                Assert.True(scene.Click("hunt.slot2"));
+                Harness.Until(() => scene.Shown("hunt.menu") || scene.Shown("hunt.slots"), delta: 0.25f);
+                Assert.Equal(1, Private<BattleState>(scene.Hunt, "_state")[Side.A].ActiveIndex);
+                switched = true;
+            }
             var end = Fight(scene, caught ? "hunt.move1" : "hunt.seal");
             if (end.EndsWith(" si unisce a te!"))
             {

@@ -280,11 +280,11 @@ namespace Galberio.Client.Battle
                     break;
 
                 case Refused refused:
+                    // L'unica che non si ritenta e' fine partita; le altre vogliono una scelta da rifare,
+                    // chiesta prima della spiegazione, che cosi' resta sullo schermo.
+                    if (refused.Reason != RejectReason.BattleOver) AskWhatIsNeeded();
                     screen.Say(Explain(refused.Reason));
-
-                    // L'unica che non si ritenta e' fine partita; le altre vogliono una scelta da rifare.
-                    if (refused.Reason == RejectReason.BattleOver) { Done(); break; }
-                    AskWhatIsNeeded();
+                    if (refused.Reason == RejectReason.BattleOver) Done();
                     break;
 
                 case Happened happened:
@@ -315,7 +315,9 @@ namespace Galberio.Client.Battle
                 // AskSlot is the same prompt Matched opens, so a rejected lead choice is asked
                 // again.
                 case BattlePhase.TeamPreview: screen.AskSlot("Chi mandi per primo?", canGoBack: false); break;
-                case BattlePhase.ForcedSwitch: screen.AskSlot("Chi mandi al suo posto?", canGoBack: false); break;
+                // Sceglie solo chi ha perso la sua creatura; l'altro aspetta la notizia del cambio.
+                case BattlePhase.ForcedSwitch when _narrator.View.Mine.Active.IsFainted: screen.AskSlot("Chi mandi al suo posto?", canGoBack: false); break;
+                case BattlePhase.ForcedSwitch: screen.HideMenus(); break;
                 case BattlePhase.AwaitingActions: screen.AskAction(); break;
             }
         }

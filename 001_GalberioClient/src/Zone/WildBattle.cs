@@ -134,13 +134,16 @@ namespace Galberio.Client.Zone
                 // Flags are cleared before every prompt so that a click left over from an earlier
                 // prompt isn't taken as this turn's choice.
                 _chosenMove = null;
+                _chosenSlot = null;
                 _forfeited = false;
                 _sealAsked = false;
                 screen.AskAction();
-                while (_chosenMove == null && !_forfeited && !_sealAsked) { yield return null; }
-                // Throw gives null when no seals are left, which loops back and asks again without
-                // spending the turn.
-                chosen = _forfeited ? new ForfeitAction() : _sealAsked ? Throw() : new MoveAction(_chosenMove.Value);
+                while (_chosenMove == null && _chosenSlot == null && !_forfeited && !_sealAsked) { yield return null; }
+                // Throw gives null when no seals are left, which holds its line for a beat, then
+                // loops back and asks again without spending the turn.
+                chosen = _forfeited ? new ForfeitAction() : _sealAsked ? Throw()
+                    : _chosenSlot != null ? new SwitchAction(_chosenSlot.Value) : new MoveAction(_chosenMove.Value);
+                if (chosen == null) { yield return new WaitForSeconds(1.2f); }
             }
             _state = _engine.ResolveTurn(_state, chosen, Wild(), out IReadOnlyList<BattleEvent> events);
             yield return screen.Play(_narrator.Narrate(News(events)));

@@ -31,7 +31,7 @@ public static class DamageCalculator
 
         bool physical = move.Category == MoveCategory.Physical;
         int attack = attacker.Effective(physical ? StatId.Attack : StatId.SpAttack);
-        int defence = System.Math.Max(1, defender.Effective(physical ? StatId.Defense : StatId.SpDefense));
+        int defence = defender.Effective(physical ? StatId.Defense : StatId.SpDefense);
 
         int damage = (2 * attacker.Level / 5 + 2) * move.Power * attack / defence / 50 + 2;
         damage = damage * quarters / TypeChart.Plain;

@@ -39,7 +39,6 @@ public static class TurnOrder
     {
         if (action is not MoveAction move) return Move.MaxPriority + 1;
         if (active.IsOutOfPp) return moves.Get(BattleEngine.StruggleId).Priority;
-        if (move.MoveIndex < 0 || move.MoveIndex >= active.Moves.Count) return 0;
         return moves.Get(active.Moves[move.MoveIndex]).Priority;
     }
 }

@@ -32,7 +32,7 @@ namespace Galberio.Wire.Json
 
         public static readonly JsonValue Null = new(JsonKind.Null);
 
-        public static JsonValue Of(string text) => text is null ? Null : new(JsonKind.String, text: text);
+        public static JsonValue Of(string text) => new(JsonKind.String, text: text);
         public static JsonValue Of(bool flag) => new(JsonKind.Bool, flag: flag);
         public static JsonValue Of(double number) => new(JsonKind.Number, number: number);
         public static JsonValue Of(List<JsonValue> items) => new(JsonKind.Array, items: items);
@@ -41,11 +41,7 @@ namespace Galberio.Wire.Json
         public JsonKind Kind { get; }
 
         /// <exception cref="JsonException">The text is not one JSON value.</exception>
-        public static JsonValue Parse(string text)
-        {
-            if (text is null) throw new JsonException("no text to read");
-            return JsonParser.Parse(text);
-        }
+        public static JsonValue Parse(string text) => JsonParser.Parse(text);
 
         public static bool TryParse(string text, out JsonValue value, out string error)
         {
