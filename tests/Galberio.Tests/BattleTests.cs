@@ -83,7 +83,7 @@ public class BattleTests
     }
 
     [Fact]
-    public void The_third_timeout_loses_and_a_disconnect_ends_the_battle()
+    public void The_third_timeout_loses_a_late_command_is_refused_and_a_disconnect_ends_the_battle()
     {
         static BattleSide Tough(BattleSide side) => side with
         {
@@ -99,6 +99,7 @@ public class BattleTests
         {
             var result = s.Timeout(Side.A);
             Assert.Equal(new TurnTimedOut(s.State.Id, result.Events[0].Sequence, Side.A, i), result.Events[0]);
+            if (i == 1) Assert.Equal(RejectReason.WrongPhase, s.Submit(Side.A, new UseMove(s.State.Id, s.State.Turn, 0)).Rejected);
             if (i < 3) Assert.True(s.Submit(Side.B, new UseMove(s.State.Id, s.State.Turn, 0)).Accepted);
         }
         Assert.Equal((EndReason.Timeout, Side.B), (s.State.Reason.Value, s.State.Winner.Value));

@@ -136,6 +136,9 @@ namespace Galberio.Core.Battle
 
         private SubmitResult Record(Side side, BattleAction action)
         {
+            // A side that has already acted this phase, or whose timeout already played for it, is
+            // refused: its pending action stands.
+            if (_pending[Index(side)] is not null) return SubmitResult.Refuse(RejectReason.WrongPhase);
             _pending[Index(side)] = action;
             return Advance();
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Galberio.Core.Battle;
 using Galberio.Core.Contracts;
 
@@ -46,10 +47,10 @@ public sealed record ZoneDefinition(
     public int Height => Map.Height;
 
     /// <summary>
-    /// Ground squares as flat indices y * Width + x, built on the first Entry call and reused
-    /// after. A record copy made with `with` carries this field over as it is.
+    /// Ground squares as flat indices y * Width + x, built on the first Entry call for a map and
+    /// reused after. Kept beside the records, so equality, hashing and `with` copies don't see it.
     /// </summary>
-    private IReadOnlyList<int>? _entries;
+    private static readonly ConditionalWeakTable<ZoneMap, IReadOnlyList<int>> _entries = new();
 
     /// <summary>
     /// Where a traveller without a square of their own is put down: one of the zone's ground
@@ -59,18 +60,18 @@ public sealed record ZoneDefinition(
     /// </summary>
     public Rng Entry(Rng rng, out int x, out int y)
     {
-        _entries ??= Meadow();
+        var entries = _entries.GetValue(Map, _ => Meadow());
         // With no Ground squares, the spawn is used and the Rng comes back unchanged, so no draw
         // is spent.
-        if (_entries.Count == 0)
+        if (entries.Count == 0)
         {
             x = SpawnX;
             y = SpawnY;
             return rng;
         }
         // The returned Rng is the advanced state, and callers must keep it for the next draw.
-        var next = rng.Range(_entries.Count, out var i);
-        var square = _entries[i];
+        var next = rng.Range(entries.Count, out var i);
+        var square = entries[i];
         // With Width 10, index 37 gives x 7 and y 3.
         x = square % Width;
         y = square / Width;
