@@ -180,7 +180,7 @@ public sealed class Scene
     {
         var at = Find<RawImage>("map").rectTransform.anchoredPosition;
         int px = ViewW / 2 - (int)at.x / Scale, py = ViewH / 2 - (int)at.y / Scale;
-        return ((px - Tile / 2) / Tile, M1Zones.Verdmere.Height - 1 - (py - Tile / 2) / Tile);
+        return ((px - Tile / 2) / Tile, ZoneSet.Verdmere.Height - 1 - (py - Tile / 2) / Tile);
     }
 
     /// <summary>The zone's painted map.</summary>
@@ -194,7 +194,7 @@ public sealed class Scene
         if (Shown("zona"))
         {
             var (wx, wy) = Walker();
-            var map = M1Zones.Verdmere.Map;
+            var map = ZoneSet.Verdmere.Map;
             for (int y = 0; y < map.Height; y++)
             {
                 text.Append("  ");

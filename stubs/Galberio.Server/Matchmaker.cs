@@ -101,13 +101,13 @@ public sealed class Matchmaker
     private async Task Start(Player a, Player b)
     {
         var state = BattleState.Start(new BattleId(Guid.NewGuid()), SideOf(a.Account), SideOf(b.Account), (ulong)Random.Shared.NextInt64(1, long.MaxValue));
-        var match = new Match(new BattleSession(new BattleEngine(M0Moves.Instance), state), a, b);
+        var match = new Match(new BattleSession(new BattleEngine(MoveLookup.Instance), state), a, b);
         (a.Side, b.Side) = (Side.A, Side.B);
         (a.Match, b.Match) = (match, match);
         foreach (var player in new[] { a, b })
             await player.Send(new Matched(state.Id, player.Side, state.Phase, state.Turn, 0,
-                SideView.Of(state[player.Side], true, M0Moves.Instance),
-                SideView.Of(state[BattleState.Other(player.Side)], false, M0Moves.Instance)));
+                SideView.Of(state[player.Side], true, MoveLookup.Instance),
+                SideView.Of(state[BattleState.Other(player.Side)], false, MoveLookup.Instance)));
     }
 
     /// <summary>The account's saved team when it keeps the rules, else the roster's first three species.</summary>
@@ -115,8 +115,8 @@ public sealed class Matchmaker
     {
         var sheet = _teamOf(account.Id);
         if (sheet is { Party.Count: > 0 } && GameServer.Problems(sheet).Count == 0)
-            return Loadout.Side(sheet, M0Roster.Get, M0Moves.Instance, RankedLevel);
-        return Loadout.Side(M0Roster.All.Take(BattleSide.TeamSize).ToList(), M0Roster.SuggestedPoints, M0Moves.Instance, RankedLevel);
+            return Loadout.Side(sheet, Roster.Get, MoveLookup.Instance, RankedLevel);
+        return Loadout.Side(Roster.All.Take(BattleSide.TeamSize).ToList(), Roster.SuggestedPoints, MoveLookup.Instance, RankedLevel);
     }
 
     private static async Task Tell(Match match, SubmitResult result)

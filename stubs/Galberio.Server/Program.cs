@@ -147,10 +147,10 @@ public static class GameServer
         if (sheet.Party.Count > BattleSide.TeamSize) problems.Add($"piu' di {BattleSide.TeamSize} creature");
         foreach (var entry in sheet.Party)
         {
-            if (!M0Roster.All.Any(s => s.Id == entry.Species)) problems.Add($"specie {entry.Species.Value} sconosciuta");
+            if (!Roster.All.Any(s => s.Id == entry.Species)) problems.Add($"specie {entry.Species.Value} sconosciuta");
             foreach (var move in entry.Moves)
-                if (!M0MoveSet.TryGet(move, out _)) problems.Add($"mossa {move.Value} sconosciuta");
-            if (entry.Item is { } item && M0Passives.Book.Instance.GetItem(item) is null) problems.Add($"strumento {item.Value} sconosciuto");
+                if (!MoveSet.TryGet(move, out _)) problems.Add($"mossa {move.Value} sconosciuta");
+            if (entry.Item is { } item && PassiveSet.Book.Instance.GetItem(item) is null) problems.Add($"strumento {item.Value} sconosciuto");
             if (!StatPointRules.Default.IsValid(entry.Points)) problems.Add($"punti fuori regola per la specie {entry.Species.Value}");
         }
         return problems;

@@ -12,10 +12,10 @@ namespace Galberio.Tests;
 
 public class BattleTests
 {
-    private static readonly BattleEngine Engine = new(M0Moves.Instance);
+    private static readonly BattleEngine Engine = new(MoveLookup.Instance);
 
     private static BattleSide Team(params int[] species) =>
-        Loadout.Side(species.Select(id => M0Roster.Get(new SpeciesId(id))).ToList(), M0Roster.SuggestedPoints, M0Moves.Instance, 50);
+        Loadout.Side(species.Select(id => Roster.Get(new SpeciesId(id))).ToList(), Roster.SuggestedPoints, MoveLookup.Instance, 50);
 
     private static BattleSession NewSession(ulong seed = 7) =>
         new(Engine, BattleState.Start(new BattleId(Guid.NewGuid()), Team(1, 2, 3), Team(37, 38, 40), seed));
@@ -126,15 +126,15 @@ public class BattleTests
     {
         var state = Engine.ChooseLeads(BattleState.Start(new BattleId(Guid.NewGuid()), Team(2, 1), Team(37, 38), 1), 0, 0, out _);
         // Galewhisk (A) is faster than Rifflet (B).
-        TurnOrder.Resolve(state, new MoveAction(0), new MoveAction(0), M0Moves.Instance, out var first);
+        TurnOrder.Resolve(state, new MoveAction(0), new MoveAction(0), MoveLookup.Instance, out var first);
         Assert.Equal(Side.A, first);
-        TurnOrder.Resolve(state, new MoveAction(0), new SwitchAction(1), M0Moves.Instance, out first);
+        TurnOrder.Resolve(state, new MoveAction(0), new SwitchAction(1), MoveLookup.Instance, out first);
         Assert.Equal(Side.B, first);
         // Rifflet's Snapstrike has priority +1.
-        TurnOrder.Resolve(state, new MoveAction(0), new MoveAction(2), M0Moves.Instance, out first);
+        TurnOrder.Resolve(state, new MoveAction(0), new MoveAction(2), MoveLookup.Instance, out first);
         Assert.Equal(Side.B, first);
         var tied = state.WithCreature(Side.B, state.SideB.Active with { Stats = state.SideA.Active.Stats });
-        var rng = TurnOrder.Resolve(tied, new MoveAction(0), new MoveAction(0), M0Moves.Instance, out _);
+        var rng = TurnOrder.Resolve(tied, new MoveAction(0), new MoveAction(0), MoveLookup.Instance, out _);
         Assert.NotEqual(tied.Rng, rng);
     }
 
@@ -142,9 +142,9 @@ public class BattleTests
     public void Damage_follows_types_immunity_passives_and_criticals()
     {
         var cindrake = Team(1).Active with { Passives = [] };
-        var sprig = Loadout.Side([M0Roster.Get(new SpeciesId(21))], M0Roster.SuggestedPoints, M0Moves.Instance, 50).Active;
+        var sprig = Loadout.Side([Roster.Get(new SpeciesId(21))], Roster.SuggestedPoints, MoveLookup.Instance, 50).Active;
         var rifflet = Team(37).Active;
-        var fang = M0MoveSet.Get(M0MoveSet.Cinderfang);
+        var fang = MoveSet.Get(MoveSet.Cinderfang);
 
         DamageCalculator.Compute(cindrake, sprig, fang, Rng.Seed(3), out var strong);
         DamageCalculator.Compute(cindrake, rifflet, fang, Rng.Seed(3), out var weak);

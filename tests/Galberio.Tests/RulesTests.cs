@@ -68,22 +68,22 @@ public class CatchTests
 
 public class ContentTests
 {
-    private static Species S(int id) => M0Roster.Get(new SpeciesId(id));
+    private static Species S(int id) => Roster.Get(new SpeciesId(id));
 
     [Fact]
     public void Each_line_takes_its_finals_ability_and_item_into_combatants()
     {
         Assert.True(Loadout.TryFor(S(37), out var rifflet));
-        Assert.Equal((M0Passives.Stonehide, M0Passives.Vitalroot), rifflet);
+        Assert.Equal((PassiveSet.Stonehide, PassiveSet.Vitalroot), rifflet);
         Assert.False(Loadout.TryFor(S(21), out _));
 
-        var fighter = Loadout.Combatant(S(37), M0Roster.SuggestedPoints(S(37)), M0Moves.Instance, 20);
+        var fighter = Loadout.Combatant(S(37), Roster.SuggestedPoints(S(37)), MoveLookup.Instance, 20);
         Assert.Equal([new ScaleDamageTaken(85), new EndOfTurnHeal(6)], fighter.Passives);
         Assert.Equal(S(37).Learnset.Take(4).Select(l => l.Move), fighter.Moves);
         Assert.Equal(fighter.MaxHp, fighter.CurrentHp);
 
-        var entry = new SheetEntry(new SpeciesId(37), [M0MoveSet.Snapstrike], StatBlock.Zero, M0Passives.Warhand);
-        var sheet = Loadout.Side(new TeamSheet([entry]), M0Roster.Get, M0Moves.Instance, 20);
+        var entry = new SheetEntry(new SpeciesId(37), [MoveSet.Snapstrike], StatBlock.Zero, PassiveSet.Warhand);
+        var sheet = Loadout.Side(new TeamSheet([entry]), Roster.Get, MoveLookup.Instance, 20);
         Assert.Equal([new ScaleDamageTaken(85), new ScaleOwnStat(StatId.Attack, 120)], sheet.Active.Passives);
         Assert.Equal([20], sheet.Active.MovePp);
         Assert.Empty(Loadout.PassivesFor(S(21), null));
@@ -92,13 +92,13 @@ public class ContentTests
     [Fact]
     public void The_roster_forms_lines_within_their_budgets()
     {
-        var lines = EvolutionLine.Resolve(M0Roster.All);
-        Assert.Equal(M0Roster.All, lines.Select(l => l.Species));
+        var lines = EvolutionLine.Resolve(Roster.All);
+        Assert.Equal(Roster.All, lines.Select(l => l.Species));
         Assert.Equal((0, 3), (lines.Single(l => l.Species.Id.Value == 21).Position, lines.Single(l => l.Species.Id.Value == 21).LineLength));
         Assert.True(lines.Single(l => l.Species.Id.Value == 23).IsFinal);
         Assert.All(lines, l => Assert.True(StageLadder.Respects(l.Species, l.Position, l.LineLength), l.Species.Name));
-        Assert.All(M0Roster.All, s => Assert.True(s.EvolvesTo is not { } r || M0Roster.All.Any(o => o.Id == r.Into)));
-        Assert.All(M0Roster.All, s => Assert.All(s.Learnset, l => Assert.True(M0MoveSet.TryGet(l.Move, out _))));
+        Assert.All(Roster.All, s => Assert.True(s.EvolvesTo is not { } r || Roster.All.Any(o => o.Id == r.Into)));
+        Assert.All(Roster.All, s => Assert.All(s.Learnset, l => Assert.True(MoveSet.TryGet(l.Move, out _))));
 
         var looped = new[] { S(1) with { EvolvesTo = new EvolutionRule(new SpeciesId(2), 5) }, S(2) with { EvolvesTo = new EvolutionRule(new SpeciesId(1), 5) } };
         Assert.All(EvolutionLine.Resolve(looped), l => Assert.Equal(1, l.LineLength));
@@ -113,24 +113,24 @@ public class ContentTests
         Assert.Equal(350, Formats.Cap(FormatId.Base));
         Assert.Null(Formats.Cap(FormatId.Open));
         Assert.True(Formats.Allows(FormatId.Open, S(1)));
-        Assert.Equal([S(21)], Formats.Legal(FormatId.Base, M0Roster.All));
+        Assert.Equal([S(21)], Formats.Legal(FormatId.Base, Roster.All));
 
-        Assert.All(M0Roster.All, s => Assert.True(StatPointRules.Default.IsValid(M0Roster.SuggestedPoints(s))));
+        Assert.All(Roster.All, s => Assert.True(StatPointRules.Default.IsValid(Roster.SuggestedPoints(s))));
         Assert.False(StatPointRules.Default.IsValid(new StatBlock(-100, 252, 0, 0, 0, 252)));
         Assert.False(StatPointRules.Default.IsValid(new StatBlock(0, 253, 0, 0, 0, 0)));
         Assert.Equal(-4, StatPointRules.Default.Remaining(new StatBlock(252, 252, 10, 0, 0, 0)));
 
-        Assert.All(M0MoveSet.All, m => Assert.Empty(m.Validate()));
+        Assert.All(MoveSet.All, m => Assert.Empty(m.Validate()));
         var broken = new Move(new MoveId(500), " ", TypeId.Pyre, MoveCategory.Status, 10, 101, 0, 3,
             [new InflictStatus(StatusId.Burn, 0), new ChangeStatStage(EffectTarget.Self, StatId.Hp, 1, 50), new MultiHit(3, 2)]);
         Assert.Equal(8, broken.Validate().Count());
 
-        Assert.Equal(M0MoveSet.Cinderfang, M0MoveSet.At(TypeId.Pyre, MoveCategory.Physical, MoveTier.Greater));
-        Assert.Equal(M0MoveSet.Auraflux, M0MoveSet.At(TypeId.Aether, MoveCategory.Special, MoveTier.Middling));
-        Assert.True(M0MoveSet.TryTierOf(M0MoveSet.Glowmote, out var tier) && tier == MoveTier.Lesser);
-        Assert.False(M0MoveSet.TryTierOf(M0MoveSet.Snapstrike, out _));
-        Assert.False(M0MoveSet.TryTierOf(M0MoveSet.Cindervow, out _));
-        Assert.DoesNotContain(M0MoveSet.Selectable, m => m.Id == M0MoveSet.Lastbreath);
+        Assert.Equal(MoveSet.Cinderfang, MoveSet.At(TypeId.Pyre, MoveCategory.Physical, MoveTier.Greater));
+        Assert.Equal(MoveSet.Auraflux, MoveSet.At(TypeId.Aether, MoveCategory.Special, MoveTier.Middling));
+        Assert.True(MoveSet.TryTierOf(MoveSet.Glowmote, out var tier) && tier == MoveTier.Lesser);
+        Assert.False(MoveSet.TryTierOf(MoveSet.Snapstrike, out _));
+        Assert.False(MoveSet.TryTierOf(MoveSet.Cindervow, out _));
+        Assert.DoesNotContain(MoveSet.Selectable, m => m.Id == MoveSet.Lastbreath);
     }
 }
 
@@ -156,7 +156,7 @@ public class ZoneTests
     [Fact]
     public void A_zone_puts_travellers_on_ground_and_rolls_encounters_on_grass()
     {
-        var zone = M1Zones.Verdmere;
+        var zone = ZoneSet.Verdmere;
         Assert.Equal((20, 15), (zone.Width, zone.Height));
         var rng = Rng.Seed(5);
         for (int i = 0; i < 20; i++)

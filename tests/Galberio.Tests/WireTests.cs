@@ -126,7 +126,7 @@ public class NarrationTests
     public void A_turn_becomes_beats_in_order_and_updates_the_view()
     {
         var view = new BattleView(new Matched(Battle, Side.A, BattlePhase.AwaitingActions, 1, 0, WireTests.Side(true), WireTests.Side(false)));
-        var narrator = new BattleNarrator(view, Core.Moves.M0Moves.Instance);
+        var narrator = new BattleNarrator(view, Core.Moves.MoveLookup.Instance);
         var beats = narrator.Narrate(new Happened(
         [
             new CreatureSwitched(Battle, 0, Side.A, 0),
@@ -160,7 +160,7 @@ public class NarrationTests
         foreach (var reason in Enum.GetValues<EndReason>())
         {
             var view = new BattleView(new Matched(Battle, Side.B, BattlePhase.AwaitingActions, 1, 0, WireTests.Side(true), WireTests.Side(false)));
-            var beats = new BattleNarrator(view, Core.Moves.M0Moves.Instance).Narrate(new Happened([new BattleEnded(Battle, 0, Side.B, reason)], BattlePhase.Ended, 1, 0));
+            var beats = new BattleNarrator(view, Core.Moves.MoveLookup.Instance).Narrate(new Happened([new BattleEnded(Battle, 0, Side.B, reason)], BattlePhase.Ended, 1, 0));
             lines[reason] = Assert.IsType<Finish>(beats.Single()).Text;
             Assert.True(view.IsOver);
             Assert.Equal(reason, view.Reason);

@@ -17,7 +17,7 @@ namespace Galberio.Tests;
 
 public class ZoneScreenTests
 {
-    private static readonly ZoneMap Map = M1Zones.Verdmere.Map;
+    private static readonly ZoneMap Map = ZoneSet.Verdmere.Map;
 
     private static void Idle(float seconds)
     {

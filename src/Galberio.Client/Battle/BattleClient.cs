@@ -349,6 +349,6 @@ namespace Galberio.Client.Battle
 
     internal sealed class MoveBook : IMoveLookup
     {
-        public Move Get(MoveId id) => M0MoveSet.Get(id);
+        public Move Get(MoveId id) => MoveSet.Get(id);
     }
 }

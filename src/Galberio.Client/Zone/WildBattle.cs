@@ -64,7 +64,7 @@ namespace Galberio.Client.Zone
         private void Awake()
         {
             // One starter at full health, and a stock of each seal the rules know.
-            _party.Add(M0Roster.Get(new SpeciesId(21)));
+            _party.Add(Roster.Get(new SpeciesId(21)));
             // A placeholder so that Heal has a slot to fill with the starter's full health.
             _health.Add(0);
             Heal();
@@ -98,14 +98,14 @@ namespace Galberio.Client.Zone
         /// </summary>
         private IEnumerator Run(WildEncounter wild)
         {
-            Species enemy = M0Roster.Get(wild.Species);
+            Species enemy = Roster.Get(wild.Species);
             if (zoneRoot != null) { zoneRoot.SetActive(false); }
             // Dereferenced without a check, unlike zoneRoot, so an encounter needs a screen
             // assigned.
             screen.gameObject.SetActive(true);
             screen.IsHunt = true;
             BattleSide side = Wounded();
-            BattleSide foe = Loadout.Side(new[] { enemy }, M0Roster.SuggestedPoints, Book, wild.Level);
+            BattleSide foe = Loadout.Side(new[] { enemy }, Roster.SuggestedPoints, Book, wild.Level);
             // The seed is drawn from 1 upwards, so it is never zero.
             _state = BattleState.StartWild(new BattleId(Guid.NewGuid()), side, foe, enemy.CatchRate, (ulong)UnityEngine.Random.Range(1, int.MaxValue));
             // Leads with the first unfainted member, so a party that came out of the last fight
@@ -234,7 +234,7 @@ namespace Galberio.Client.Zone
 
         private BattleSide Wounded()
         {
-            BattleSide side = Loadout.Side(_party, M0Roster.SuggestedPoints, Book, PartyLevel);
+            BattleSide side = Loadout.Side(_party, Roster.SuggestedPoints, Book, PartyLevel);
             var team = new BattleCreature[side.Team.Count];
             // Loadout builds each member at full health, and the stored health then replaces it; a
             // member at 0 starts out fainted.
@@ -246,13 +246,13 @@ namespace Galberio.Client.Zone
 
         private void Heal()
         {
-            BattleSide side = Loadout.Side(_party, M0Roster.SuggestedPoints, Book, PartyLevel);
+            BattleSide side = Loadout.Side(_party, Roster.SuggestedPoints, Book, PartyLevel);
             for (int i = 0; i < _health.Count; i++) { _health[i] = side.Team[i].MaxHp; }
         }
 
         private void HealLast()
         {
-            BattleSide side = Loadout.Side(_party, M0Roster.SuggestedPoints, Book, PartyLevel);
+            BattleSide side = Loadout.Side(_party, Roster.SuggestedPoints, Book, PartyLevel);
             // Builds the whole party just to read the newest member's maximum health.
             _health[^1] = side.Team[^1].MaxHp;
         }

@@ -45,7 +45,7 @@ public sealed class ZoneScreen : MonoBehaviour
 
     private void Awake()
     {
-        _zone = M1Zones.Verdmere;
+        _zone = ZoneSet.Verdmere;
         _rng = Rng.Seed((ulong)DateTime.UtcNow.Ticks);
         // The entry cell is drawn from the same stream the encounters use, so the returned state
         // must replace the old one.

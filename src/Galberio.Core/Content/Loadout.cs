@@ -24,90 +24,90 @@ public static class Loadout
     public static readonly IReadOnlyDictionary<int, (AbilityId Ability, ItemId Item)> ForSpecies =
         new Dictionary<int, (AbilityId, ItemId)>
         {
-            [1] = (M0Passives.Ferocity, M0Passives.LifelineCord),
-            [2] = (M0Passives.Quickening, M0Passives.Bloodstone),
-            [3] = (M0Passives.Purity, M0Passives.Vitalroot),
-            [4] = (M0Passives.Stonehide, M0Passives.Warhand),
-            [5] = (M0Passives.Menace, M0Passives.Vitalroot),
-            [6] = (M0Passives.Frostward, M0Passives.Wardstone),
-            [7] = (M0Passives.Untethered, M0Passives.Vitalroot),
-            [8] = (M0Passives.Quickening, M0Passives.LifelineCord),
-            [9] = (M0Passives.Ferocity, M0Passives.LifelineCord),
-            [10] = (M0Passives.Menace, M0Passives.Bloodstone),
-            [11] = (M0Passives.Untethered, M0Passives.Windstep),
-            [12] = (M0Passives.Stonehide, M0Passives.Vitalroot),
+            [1] = (PassiveSet.Ferocity, PassiveSet.LifelineCord),
+            [2] = (PassiveSet.Quickening, PassiveSet.Bloodstone),
+            [3] = (PassiveSet.Purity, PassiveSet.Vitalroot),
+            [4] = (PassiveSet.Stonehide, PassiveSet.Warhand),
+            [5] = (PassiveSet.Menace, PassiveSet.Vitalroot),
+            [6] = (PassiveSet.Frostward, PassiveSet.Wardstone),
+            [7] = (PassiveSet.Untethered, PassiveSet.Vitalroot),
+            [8] = (PassiveSet.Quickening, PassiveSet.LifelineCord),
+            [9] = (PassiveSet.Ferocity, PassiveSet.LifelineCord),
+            [10] = (PassiveSet.Menace, PassiveSet.Bloodstone),
+            [11] = (PassiveSet.Untethered, PassiveSet.Windstep),
+            [12] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
 
-            [38] = (M0Passives.Stonehide, M0Passives.Vitalroot),
-            [40] = (M0Passives.Purity, M0Passives.Windstep),
-            [42] = (M0Passives.Ferocity, M0Passives.Warhand),
-            [44] = (M0Passives.Menace, M0Passives.Wardstone),
-            [53] = (M0Passives.Stonehide, M0Passives.Warhand),
-            [56] = (M0Passives.Quickening, M0Passives.LifelineCord),
-            [59] = (M0Passives.Frostward, M0Passives.Vitalroot),
-            [61] = (M0Passives.Ferocity, M0Passives.Bloodstone),
-            [64] = (M0Passives.Untethered, M0Passives.Windstep),
-            [67] = (M0Passives.Menace, M0Passives.Vitalroot),
-            [70] = (M0Passives.Purity, M0Passives.Wardstone),
-            [72] = (M0Passives.Quickening, M0Passives.Purebrand),
-            [75] = (M0Passives.Ferocity, M0Passives.Warhand),
-            [78] = (M0Passives.Purity, M0Passives.Vitalroot),
-            [81] = (M0Passives.Stonehide, M0Passives.Vitalroot),
-            [83] = (M0Passives.Quickening, M0Passives.Bloodstone),
-            [86] = (M0Passives.Quickening, M0Passives.Windstep),
-            [89] = (M0Passives.Menace, M0Passives.Warhand),
-            [92] = (M0Passives.Untethered, M0Passives.Wardstone),
-            [95] = (M0Passives.Frostward, M0Passives.Purebrand),
-            [98] = (M0Passives.Quickening, M0Passives.Windstep),
-            [101] = (M0Passives.Menace, M0Passives.Bloodstone),
-            [104] = (M0Passives.Quickening, M0Passives.LifelineCord),
-            [107] = (M0Passives.Stonehide, M0Passives.Vitalroot),
-            [110] = (M0Passives.Ferocity, M0Passives.Warhand),
-            [113] = (M0Passives.Untethered, M0Passives.Purebrand),
-            [116] = (M0Passives.Purity, M0Passives.Wardstone),
-            [119] = (M0Passives.Stonehide, M0Passives.Vitalroot),
-            [122] = (M0Passives.Quickening, M0Passives.Bloodstone),
-            [125] = (M0Passives.Frostward, M0Passives.Wardstone),
-            [128] = (M0Passives.Untethered, M0Passives.Windstep),
-            [130] = (M0Passives.Menace, M0Passives.Vitalroot),
-            [133] = (M0Passives.Ferocity, M0Passives.LifelineCord),
-            [136] = (M0Passives.Ferocity, M0Passives.Warhand),
-            [139] = (M0Passives.Stonehide, M0Passives.Vitalroot),
-            [142] = (M0Passives.Purity, M0Passives.Purebrand),
-            [45] = (M0Passives.Stonehide, M0Passives.Warhand),
-            [46] = (M0Passives.Quickening, M0Passives.LifelineCord),
-            [47] = (M0Passives.Frostward, M0Passives.Wardstone),
-            [48] = (M0Passives.Ferocity, M0Passives.Bloodstone),
-            [49] = (M0Passives.Untethered, M0Passives.Windstep),
-            [50] = (M0Passives.Purity, M0Passives.Vitalroot),
+            [38] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
+            [40] = (PassiveSet.Purity, PassiveSet.Windstep),
+            [42] = (PassiveSet.Ferocity, PassiveSet.Warhand),
+            [44] = (PassiveSet.Menace, PassiveSet.Wardstone),
+            [53] = (PassiveSet.Stonehide, PassiveSet.Warhand),
+            [56] = (PassiveSet.Quickening, PassiveSet.LifelineCord),
+            [59] = (PassiveSet.Frostward, PassiveSet.Vitalroot),
+            [61] = (PassiveSet.Ferocity, PassiveSet.Bloodstone),
+            [64] = (PassiveSet.Untethered, PassiveSet.Windstep),
+            [67] = (PassiveSet.Menace, PassiveSet.Vitalroot),
+            [70] = (PassiveSet.Purity, PassiveSet.Wardstone),
+            [72] = (PassiveSet.Quickening, PassiveSet.Purebrand),
+            [75] = (PassiveSet.Ferocity, PassiveSet.Warhand),
+            [78] = (PassiveSet.Purity, PassiveSet.Vitalroot),
+            [81] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
+            [83] = (PassiveSet.Quickening, PassiveSet.Bloodstone),
+            [86] = (PassiveSet.Quickening, PassiveSet.Windstep),
+            [89] = (PassiveSet.Menace, PassiveSet.Warhand),
+            [92] = (PassiveSet.Untethered, PassiveSet.Wardstone),
+            [95] = (PassiveSet.Frostward, PassiveSet.Purebrand),
+            [98] = (PassiveSet.Quickening, PassiveSet.Windstep),
+            [101] = (PassiveSet.Menace, PassiveSet.Bloodstone),
+            [104] = (PassiveSet.Quickening, PassiveSet.LifelineCord),
+            [107] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
+            [110] = (PassiveSet.Ferocity, PassiveSet.Warhand),
+            [113] = (PassiveSet.Untethered, PassiveSet.Purebrand),
+            [116] = (PassiveSet.Purity, PassiveSet.Wardstone),
+            [119] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
+            [122] = (PassiveSet.Quickening, PassiveSet.Bloodstone),
+            [125] = (PassiveSet.Frostward, PassiveSet.Wardstone),
+            [128] = (PassiveSet.Untethered, PassiveSet.Windstep),
+            [130] = (PassiveSet.Menace, PassiveSet.Vitalroot),
+            [133] = (PassiveSet.Ferocity, PassiveSet.LifelineCord),
+            [136] = (PassiveSet.Ferocity, PassiveSet.Warhand),
+            [139] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
+            [142] = (PassiveSet.Purity, PassiveSet.Purebrand),
+            [45] = (PassiveSet.Stonehide, PassiveSet.Warhand),
+            [46] = (PassiveSet.Quickening, PassiveSet.LifelineCord),
+            [47] = (PassiveSet.Frostward, PassiveSet.Wardstone),
+            [48] = (PassiveSet.Ferocity, PassiveSet.Bloodstone),
+            [49] = (PassiveSet.Untethered, PassiveSet.Windstep),
+            [50] = (PassiveSet.Purity, PassiveSet.Vitalroot),
 
-            [143] = (M0Passives.Frostward, M0Passives.Wardstone),
-            [144] = (M0Passives.Ferocity, M0Passives.Warhand),
-            [145] = (M0Passives.Purity, M0Passives.Vitalroot),
-            [146] = (M0Passives.Menace, M0Passives.Bloodstone),
-            [147] = (M0Passives.Quickening, M0Passives.Windstep),
-            [148] = (M0Passives.Stonehide, M0Passives.Vitalroot),
-            [149] = (M0Passives.Untethered, M0Passives.LifelineCord),
-            [150] = (M0Passives.Frostward, M0Passives.Purebrand),
+            [143] = (PassiveSet.Frostward, PassiveSet.Wardstone),
+            [144] = (PassiveSet.Ferocity, PassiveSet.Warhand),
+            [145] = (PassiveSet.Purity, PassiveSet.Vitalroot),
+            [146] = (PassiveSet.Menace, PassiveSet.Bloodstone),
+            [147] = (PassiveSet.Quickening, PassiveSet.Windstep),
+            [148] = (PassiveSet.Stonehide, PassiveSet.Vitalroot),
+            [149] = (PassiveSet.Untethered, PassiveSet.LifelineCord),
+            [150] = (PassiveSet.Frostward, PassiveSet.Purebrand),
         };
 
     private static readonly IReadOnlyDictionary<int, (AbilityId Ability, ItemId Item)> ByLine = ResolveLines();
 
     /// <summary>
-    /// Builds the table once, at type initialization, from the evolution rows of M0Roster.All. A
+    /// Builds the table once, at type initialization, from the evolution rows of Roster.All. A
     /// row whose final species has no entry in ForSpecies is left out, so TryFor returns false for
     /// every stage of that line.
     /// </summary>
     private static Dictionary<int, (AbilityId, ItemId)> ResolveLines()
     {
         var map = new Dictionary<int, (AbilityId, ItemId)>();
-        foreach (var row in EvolutionLine.Resolve(M0Roster.All))
+        foreach (var row in EvolutionLine.Resolve(Roster.All))
         {
             Species s = row.Species;
             // Follows EvolvesTo until a species has none, so a baby maps straight to the final's
             // pair rather than to its middle stage's. The walk does not end if an evolution chain
             // ever loops back on itself.
             while (s.EvolvesTo is { } r)
-                s = M0Roster.Get(r.Into); // baby and every middle stage share the final's pair
+                s = Roster.Get(r.Into); // baby and every middle stage share the final's pair
             // Only final species are looked up here. An entry in ForSpecies for an earlier stage
             // is never matched this way, because the walk never stops on a species that still
             // evolves.
@@ -146,7 +146,7 @@ public static class Loadout
 
         // A sheet entry with no item gets NoItem, so the line's item from ForSpecies is not used
         // on this path. Only the ability comes from the line.
-        return Passives(e.Ability, item ?? M0Passives.NoItem);
+        return Passives(e.Ability, item ?? PassiveSet.NoItem);
     }
 
     private static IReadOnlyList<PassiveEffect> Passives(AbilityId ability, ItemId item)
@@ -154,8 +154,8 @@ public static class Loadout
         var passives = new List<PassiveEffect>();
         // Ability effects go in before item effects. The list keeps that order for whatever reads
         // it.
-        passives.AddRange(M0Passives.GetAbility(ability).Effects);
-        passives.AddRange(M0Passives.GetItem(item).Effects);
+        passives.AddRange(PassiveSet.GetAbility(ability).Effects);
+        passives.AddRange(PassiveSet.GetItem(item).Effects);
         return passives;
     }
 

@@ -4,7 +4,7 @@ using Galberio.Core.Zones;
 namespace Galberio.Core.Content;
 
 /// <summary>The zones the game ships, each drawn in the map's legend.</summary>
-public static class M1Zones
+public static class ZoneSet
 {
     /// <summary>The first meadow: grass to hunt in, a pond, a path, and a lone grove.</summary>
     public static readonly ZoneDefinition Verdmere = ZoneDefinition.FromAscii(

@@ -6,7 +6,7 @@ using Galberio.Core.Passives;
 
 namespace Galberio.Core.Passives
 {
-	public static class M0Passives
+	public static class PassiveSet
 	{
 		/// <summary>
 		/// The ids are declared above the lists because the list initializers read them, and static

@@ -5,11 +5,11 @@ using Galberio.Core.Contracts;
 namespace Galberio.Core.Moves;
 
 /// <summary>
-/// The authored move table: the M0 roster plus the M1 attack grid. One place names every power,
+/// The authored move table: the roster's moves plus the attack grid. One place names every power,
 /// accuracy, PP and effect, so balance is a one-file read; the int ids are the catalog's stable
 /// codes, and the gaps between blocks are room for later additions.
 /// </summary>
-public static class M0MoveSet
+public static class MoveSet
 {
     // The grid's baseline numbers (catalog §2/§4): full accuracy, the standard pool.
     private const int BaselineAccuracy = 100;
@@ -31,7 +31,7 @@ public static class M0MoveSet
     public const int MendPercent = 35;
 
     /// <summary>
-    /// Ids 1–20 are the M0 roster. Ids 1–16 double as the Greater cells of the grid, so changing
+    /// Ids 1–20 are the roster's moves. Ids 1–16 double as the Greater cells of the grid, so changing
     /// one of these moves' power or effects moves it out of the grid.
     /// </summary>
     public static readonly MoveId Cinderfang = new(1);
@@ -55,7 +55,7 @@ public static class M0MoveSet
     public static readonly MoveId Mend = new(19);
     public static readonly MoveId Snapstrike = new(20);
 
-    // --- M1 attack grid: one per (type, Physical/Special, power tier), at canonical power,
+    // --- The attack grid: one per (type, Physical/Special, power tier), at canonical power,
     // 100% accuracy, 15 PP (catalog §2).
     public static readonly MoveId Emberjab = new(101);       // Pyre, Physical, Lesser
     /// <summary>
@@ -161,7 +161,7 @@ public static class M0MoveSet
     /// </summary>
     public static readonly IReadOnlyList<Move> All =
     [
-        // The M1 attack grid (catalog §2): Physical then Special, each in type order Pyre, Tide,
+        // The attack grid (catalog §2): Physical then Special, each in type order Pyre, Tide,
         // Verdant, Stone, Gale, Spark, Umbra, Aether; each type Lesser/Middling/Greater.
         Attack(Emberjab, "Emberjab", TypeId.Pyre, MoveCategory.Physical, MoveTier.Lesser),
         Attack(Scorchclaw, "Scorchclaw", TypeId.Pyre, MoveCategory.Physical, MoveTier.Middling),
@@ -211,7 +211,7 @@ public static class M0MoveSet
         Attack(Glowmote, "Glowmote", TypeId.Aether, MoveCategory.Special, MoveTier.Lesser),
         Attack(Auraflux, "Auraflux", TypeId.Aether, MoveCategory.Special, MoveTier.Middling),
         Attack(Aetherbeam, "Aetherbeam", TypeId.Aether, MoveCategory.Special, MoveTier.Greater),
-        // The kept M0 roster: Snapstrike keeps its +1 priority. They sit off the grid.
+        // The roster's own moves: Snapstrike keeps its +1 priority. They sit off the grid.
         new Move(Torpor, "Torpor", TypeId.Umbra, MoveCategory.Status, 0, 75, 10, 0,
             [new InflictStatus(StatusId.Sleep, 100)]),
         new Move(Bulwark, "Bulwark", TypeId.Stone, MoveCategory.Status, 0, 0, 10, 0,

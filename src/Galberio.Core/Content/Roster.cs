@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Galberio.Core.Contracts;
 using Galberio.Core.Model;
-using static Galberio.Core.Moves.M0MoveSet;
+using static Galberio.Core.Moves.MoveSet;
 
 namespace Galberio.Core.Content;
 
@@ -10,7 +10,7 @@ namespace Galberio.Core.Content;
 /// The species the game ships. Each line keeps to its stage-ladder budget, and every species it
 /// evolves into is here too.
 /// </summary>
-public static class M0Roster
+public static class Roster
 {
     public static readonly IReadOnlyList<Species> All =
     [
