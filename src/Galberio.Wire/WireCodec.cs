@@ -53,9 +53,9 @@ namespace Galberio.Wire
                     default: error = "unknown command \"" + tag.AsString() + "\""; return false;
                 }
             }
-            catch (JsonException at)
+            catch (JsonException ex)
             {
-                error = at.Message;
+                error = ex.Message;
                 return false;
             }
         }

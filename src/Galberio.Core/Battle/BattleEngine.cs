@@ -282,8 +282,8 @@ public sealed class BattleEngine
         {
             // The roll is made before PP is spent, so a Creature stopped by paralysis keeps its PP
             // and logs no MoveUsed.
-            var frozen = next.Rng.Chance(FullParalysisPercent, out var hit);
-            next = next with { Rng = frozen };
+            var rng = next.Rng.Chance(FullParalysisPercent, out var hit);
+            next = next with { Rng = rng };
             if (hit) return next;
         }
 
@@ -396,7 +396,7 @@ public sealed class BattleEngine
             if (recoil.RecoilPercent <= 0 || damage <= 0) continue;
 
             var self = next[side].Active;
-            var recoilDamage = Math.Max(1, self.MaxHp * recoil.RecoilPercent / MaxTurns);
+            var recoilDamage = Math.Max(1, self.MaxHp * recoil.RecoilPercent / 100);
             next = next.WithCreature(side, self.WithDamage(recoilDamage));
             log.Add(Emit.DamageDealt(next, side, recoilDamage,
                 Effectiveness.Neutral, critical: false, ref next));
@@ -494,7 +494,7 @@ public sealed class BattleEngine
             if (creature.CurrentHp >= creature.MaxHp) continue;
 
             // A floor of 1 keeps a tiny heal from rounding to nothing.
-            var amount = Math.Max(1, creature.MaxHp * heal.PercentOfMaxHp / MaxTurns);
+            var amount = Math.Max(1, creature.MaxHp * heal.PercentOfMaxHp / 100);
             var healed = creature.WithHealing(amount);
             next = next.WithCreature(side, healed);
             log.Add(Emit.HealingApplied(next, side,

@@ -10,7 +10,7 @@ namespace Galberio.Core.Model
     public static class EvolutionLine
     {
         // Upper bound on how far a single chain is walked.
-        private const int BattleSideLimit = 4;
+        private const int ChainLimit = 4;
 
         // Resolves each roster species' line from the roster's own evolution rules alone: a species is a
         // head when nothing in the roster evolves into it, and a chain runs until a step leaves the roster.
@@ -82,7 +82,7 @@ namespace Galberio.Core.Model
                 // five forms, e.g. stages 0 to 4 with line length 5.
                 if (current.EvolvesTo is not EvolutionRule link
                     || !byId.TryGetValue(link.Into, out var next)
-                    || chain.Count > BattleSideLimit)
+                    || chain.Count > ChainLimit)
                 {
                     break;
                 }

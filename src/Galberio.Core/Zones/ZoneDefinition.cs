@@ -60,7 +60,7 @@ public sealed record ZoneDefinition(
     /// </summary>
     public Rng Entry(Rng rng, out int x, out int y)
     {
-        var entries = _entries.GetValue(Map, _ => Meadow());
+        var entries = _entries.GetValue(Map, _ => GroundSquares());
         // With no Ground squares, the spawn is used and the Rng comes back unchanged, so no draw
         // is spent.
         if (entries.Count == 0)
@@ -78,7 +78,7 @@ public sealed record ZoneDefinition(
         return next;
     }
 
-    private IReadOnlyList<int> Meadow()
+    private IReadOnlyList<int> GroundSquares()
     {
         // Only Ground counts here, not Path or Grass. Row-major order means one map always gives
         // the same list, so one Rng state always picks one square.
