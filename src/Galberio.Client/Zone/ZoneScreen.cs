@@ -366,10 +366,10 @@ public sealed class ZoneScreen : MonoBehaviour
                 if (!Surrounded(zone, x, y))
                 {
                     // Two cancels the minus two below, so an edge tuft sits exactly on its cell.
-                    ox = oy = 2;
+                    ox = oy = Nudge;
                 }
                 Stamp(pixels, stride,
-                    x * TileSize + ox - 2, row * TileSize + oy - 2,
+                    x * TileSize + ox - Nudge, row * TileSize + oy - Nudge,
                     bits[which], widths[which], heights[which]);
             }
         }
@@ -474,7 +474,7 @@ public sealed class ZoneScreen : MonoBehaviour
                 rng = rng.Range(bits.Length, out int which);
                 // Trees are centred over the grove's two tiles, 32 pixels wide; a 48-wide tree
                 // starts 8 pixels left of the grove.
-                int left = x * TileSize - (widths[which] - 32) / 2;
+                int left = x * TileSize - (widths[which] - 2 * TileSize) / 2;
                 // Height minus 2 minus y is the texture row of the grove's lower map row, y plus
                 // 1.
                 int bottom = (zone.Height - 2 - y) * TileSize;

@@ -214,9 +214,9 @@ public static class MoveSet
         // The roster's own moves: Snapstrike keeps its +1 priority. They sit off the grid.
         new Move(Torpor, "Torpor", TypeId.Umbra, MoveCategory.Status, 0, 75, 10, 0,
             [new InflictStatus(StatusId.Sleep, 100)]),
-        new Move(Bulwark, "Bulwark", TypeId.Stone, MoveCategory.Status, 0, 0, 10, 0,
+        new Move(Bulwark, "Bulwark", TypeId.Stone, MoveCategory.Status, 0, Move.NeverMisses, 10, 0,
             [new ChangeStatStage(EffectTarget.Self, StatId.Defense, +2, 100)]),
-        new Move(Mend, "Mend", TypeId.Verdant, MoveCategory.Status, 0, 0, 10, 0,
+        new Move(Mend, "Mend", TypeId.Verdant, MoveCategory.Status, 0, Move.NeverMisses, 10, 0,
             [new HealPercent(MendPercent)]),
         new Move(Snapstrike, "Snapstrike", TypeId.Gale, MoveCategory.Physical, 40, 100, 20, 1),
         // The 14 type-signature moves (catalog §3): attacks one notch above the grid (attack power
@@ -237,19 +237,19 @@ public static class MoveSet
             SignaturePp, 0, [new InflictStatus(StatusId.Burn, 30)]),
         new Move(Rootsurge, "Rootsurge", TypeId.Verdant, MoveCategory.Physical, SignaturePower, 100,
             SignaturePp, 0, [new ChangeStatStage(EffectTarget.Self, StatId.Speed, +1, 100)]),
-        new Move(Deepward, "Deepward", TypeId.Tide, MoveCategory.Status, 0, 0, SignaturePp, 0,
+        new Move(Deepward, "Deepward", TypeId.Tide, MoveCategory.Status, 0, Move.NeverMisses, SignaturePp, 0,
             [new ChangeStatStage(EffectTarget.Self, StatId.SpDefense, +2, 100)]),
         new Move(Cragrend, "Cragrend", TypeId.Stone, MoveCategory.Physical, SignaturePower, 100,
             SignaturePp, 0, [new ChangeStatStage(EffectTarget.Opponent, StatId.Defense, -1, 100)]),
         new Move(Skysong, "Skysong", TypeId.Gale, MoveCategory.Special, SignaturePower, 100,
             SignaturePp, 0, [new ChangeStatStage(EffectTarget.Self, StatId.SpAttack, +1, 100)]),
-        new Move(Stonebloom, "Stonebloom", TypeId.Verdant, MoveCategory.Status, 0, 0, SignaturePp, 0,
+        new Move(Stonebloom, "Stonebloom", TypeId.Verdant, MoveCategory.Status, 0, Move.NeverMisses, SignaturePp, 0,
             [new HealPercent(MendPercent), new ChangeStatStage(EffectTarget.Self, StatId.Defense, +1, 100)]),
         new Move(Duskbolt, "Duskbolt", TypeId.Spark, MoveCategory.Special, SignaturePower, 100,
             SignaturePp, 0, [new InflictStatus(StatusId.Paralysis, 30)]),
         new Move(Eclipsecall, "Eclipsecall", TypeId.Umbra, MoveCategory.Status, 0, 90,
             SignaturePp, 0, [new InflictStatus(StatusId.Rime, 100)]),
-        new Move(Lastbreath, "Lastbreath", TypeId.Pyre, MoveCategory.Physical, 50, 0, 1, 0,
+        new Move(Lastbreath, "Lastbreath", TypeId.Pyre, MoveCategory.Physical, 50, Move.NeverMisses, 1, 0,
             [new RecoilPercent(25)], SelfFaintsOnHit: true)
     ];
 
