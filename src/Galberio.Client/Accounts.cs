@@ -1,11 +1,8 @@
 using System.Collections;
-using Galberio.Presentation;
 using Galberio.Wire;
-using Galberio.Wire.Json;
 using Galberio.Core.Model;
 using UnityEngine.Networking;
 using System.Text;
-using Galberio.Core.Zones;
 
 namespace Galberio.Client
 {

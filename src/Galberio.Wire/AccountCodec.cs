@@ -1,4 +1,3 @@
-using System;
 using Galberio.Wire.Json;
 
 namespace Galberio.Wire

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Galberio.Core.Battle;
 using Galberio.Core.Catch;
 using Galberio.Core.Contracts;
 using Galberio.Wire.Json;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Galberio.Core.Battle;
-using Galberio.Core.Contracts;
 using Galberio.Core.Moves;
 
 namespace Galberio.Wire;

@@ -1,7 +1,6 @@
 // A stand-in for the game's server: the /battle WebSocket. Pairs players two by two and runs each
 // battle through the project's own BattleSession and Wire codecs; no turn clock.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;

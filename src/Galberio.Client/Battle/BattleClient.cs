@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using Galberio.Core.Battle;
 using Galberio.Core.Contracts;
 using Galberio.Core.Moves;
 using Galberio.Presentation;

@@ -13,8 +13,8 @@ namespace Galberio.Client.Battle
     public sealed class BattleScreen : MonoBehaviour
     {
         [Header("Creatures")]
-        [SerializeField] private UnityEngine.UI.Image foeSprite;
-        [SerializeField] private UnityEngine.UI.Image mineSprite;
+        [SerializeField] private Image foeSprite;
+        [SerializeField] private Image mineSprite;
 
         [Header("Info boxes")]
         [SerializeField] private CreatureBox foeBox;
@@ -25,17 +25,17 @@ namespace Galberio.Client.Battle
 
         [Header("Menus")]
         [SerializeField] private GameObject menuPanel;
-        [SerializeField] private UnityEngine.UI.Button[] moveButtons = System.Array.Empty<UnityEngine.UI.Button>();
+        [SerializeField] private Button[] moveButtons = System.Array.Empty<Button>();
         [SerializeField] private TextMeshProUGUI[] moveLabels = System.Array.Empty<TextMeshProUGUI>();
-        [SerializeField] private UnityEngine.UI.Button switchButton;
-        [SerializeField] private UnityEngine.UI.Button forfeitButton;
-        [SerializeField] private UnityEngine.UI.Button sealButton;
+        [SerializeField] private Button switchButton;
+        [SerializeField] private Button forfeitButton;
+        [SerializeField] private Button sealButton;
 
         [SerializeField] private GameObject slotPanel;
         [SerializeField] private TextMeshProUGUI slotPrompt;
-        [SerializeField] private UnityEngine.UI.Button[] slotButtons = System.Array.Empty<UnityEngine.UI.Button>();
+        [SerializeField] private Button[] slotButtons = System.Array.Empty<Button>();
         [SerializeField] private TextMeshProUGUI[] slotLabels = System.Array.Empty<TextMeshProUGUI>();
-        [SerializeField] private UnityEngine.UI.Button slotBackButton;
+        [SerializeField] private Button slotBackButton;
 
         [Header("Art")]
         [SerializeField] private CreatureArt art;
@@ -98,7 +98,7 @@ namespace Galberio.Client.Battle
             Paint(_view.Me, mineSprite, myBox, true);
         }
 
-        private void Paint(Side side, UnityEngine.UI.Image sprite, CreatureBox box, bool mine)
+        private void Paint(Side side, Image sprite, CreatureBox box, bool mine)
         {
             // Both sides are painted the same way; only the mine flag decides back sprite and
             // exact numbers.
@@ -170,7 +170,7 @@ namespace Galberio.Client.Battle
         private IEnumerator Flash(Side attacker)
         {
             // Only the player's side counts as mine; every other side is treated as the foe.
-            UnityEngine.UI.Image sprite = attacker == _view.Me ? mineSprite : foeSprite;
+            Image sprite = attacker == _view.Me ? mineSprite : foeSprite;
             if (sprite == null) yield break;
 
             RectTransform rect = sprite.rectTransform;

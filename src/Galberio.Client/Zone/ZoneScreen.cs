@@ -141,10 +141,9 @@ public sealed class ZoneScreen : MonoBehaviour
         // Centre only after the position changes, so a blocked step does not scroll.
         Centre();
 
-        WildEncounter? encounter = null;
         // The encounter roll happens only on a step that actually moved, and the returned stream
         // state must be kept or rolls would repeat.
-        _rng = EncounterRoller.Step(_rng, _zone.Map, _x, _y, _zone.Encounters, out encounter);
+        _rng = EncounterRoller.Step(_rng, _zone.Map, _x, _y, _zone.Encounters, out WildEncounter? encounter);
         // Without a battle to hand off to, an encounter is rolled but dropped and walking
         // continues.
         if (encounter is { } found && hunt != null)

@@ -596,8 +596,7 @@ public sealed class BattleEngine
         var bHealth = HealthPercent(state.SideB);
         if (aHealth != bHealth) return aHealth > bHealth ? Side.A : Side.B;
 
-        var flipped = rng.CoinFlip(out var heads);
-        rng = flipped;
+        rng = rng.CoinFlip(out var heads);
         return heads ? Side.A : Side.B;
     }
 

@@ -13,7 +13,7 @@ namespace Galberio.Core.Battle
     {
         private readonly BattleEngine _engine;
         private BattleState _state;
-        private readonly System.Collections.Generic.List<BattleEvent> _log = new System.Collections.Generic.List<BattleEvent>();
+        private readonly List<BattleEvent> _log = new List<BattleEvent>();
         /// <summary>
         /// Slot 0 holds Side.A's pending action and slot 1 holds Side.B's. A null slot means that
         /// side has not acted yet this phase.
@@ -24,8 +24,8 @@ namespace Galberio.Core.Battle
 
         public BattleSession(BattleEngine engine, BattleState start)
         {
-            _engine = engine ?? throw new System.ArgumentNullException(nameof(engine));
-            _state = start ?? throw new System.ArgumentNullException(nameof(start));
+            _engine = engine ?? throw new ArgumentNullException(nameof(engine));
+            _state = start ?? throw new ArgumentNullException(nameof(start));
         }
 
         public BattleState State => _state;
@@ -37,9 +37,9 @@ namespace Galberio.Core.Battle
         public bool IsWaitingOn(Side side) =>
             !_state.IsOver && Owes(side) && _pending[Index(side)] is null;
 
-        public System.Collections.Generic.IReadOnlyList<BattleEvent> EventsAfter(int sequence)
+        public IReadOnlyList<BattleEvent> EventsAfter(int sequence)
         {
-            var newer = new System.Collections.Generic.List<BattleEvent>();
+            var newer = new List<BattleEvent>();
             foreach (var e in _log)
                 if (e.Sequence > sequence) newer.Add(e);
             return newer;
@@ -47,7 +47,7 @@ namespace Galberio.Core.Battle
 
         public SubmitResult Submit(Side side, BattleCommand command)
         {
-            if (command is null) throw new System.ArgumentNullException(nameof(command));
+            if (command is null) throw new ArgumentNullException(nameof(command));
             if (_state.IsOver) return SubmitResult.Refuse(RejectReason.BattleOver);
             // The battle id and turn checks reject stale or misrouted commands before any
             // phase-specific check runs.
@@ -106,11 +106,9 @@ namespace Galberio.Core.Battle
                     // forced switch pick slot 0 or the first available slot, with no penalty.
                     int count = _state[side].TimeoutCount + 1;
                     _state = _state.With(side, _state[side] with { TimeoutCount = count });
-                    // The turn-timed-out event may update state through the ref argument, so the
-                    // flagged copy replaces _state before anything else reads it.
-                    var flagged = _state;
-                    var shown = Emit.TurnTimedOut(_state, side, count, ref flagged);
-                    _state = flagged;
+                    // The turn-timed-out event spends a sequence number, and the advanced state comes
+                    // back into _state through the ref argument.
+                    var shown = Emit.TurnTimedOut(_state, side, count, ref _state);
                     _log.Add(shown);
 
                     // With TimeoutsAllowed at 3, the first and second timeouts play a random legal
@@ -150,7 +148,7 @@ namespace Galberio.Core.Battle
             if (IsWaitingOn(Side.A) || IsWaitingOn(Side.B))
                 return SubmitResult.Waiting();
 
-            var produced = new System.Collections.Generic.List<BattleEvent>();
+            var produced = new List<BattleEvent>();
 
             switch (_state.Phase)
             {
@@ -222,13 +220,13 @@ namespace Galberio.Core.Battle
                 if (owner.CanSwitchTo(slot)) return slot;
             // Reaching this point means a side owes a replacement but has no slot it can switch
             // to.
-            throw new System.InvalidOperationException("A side owes a replacement with nothing to send: the match should already be over.");
+            throw new InvalidOperationException("A side owes a replacement with nothing to send: the match should already be over.");
         }
 
         private BattleAction RandomLegalMove(Side side)
         {
             var active = _state[side].Active;
-            var legal = new System.Collections.Generic.List<int>();
+            var legal = new List<int>();
             for (int m = 0; m < active.MovePp.Count; m++)
                 if (active.CanUse(m)) legal.Add(m);
 
@@ -239,9 +237,9 @@ namespace Galberio.Core.Battle
             return new MoveAction(legal[pick]);
         }
 
-        private static System.Collections.Generic.IReadOnlyList<BattleEvent> Prepend(BattleEvent first, System.Collections.Generic.IReadOnlyList<BattleEvent> rest)
+        private static IReadOnlyList<BattleEvent> Prepend(BattleEvent first, IReadOnlyList<BattleEvent> rest)
         {
-            var joined = new System.Collections.Generic.List<BattleEvent>(rest.Count + 1) { first };
+            var joined = new List<BattleEvent>(rest.Count + 1) { first };
             joined.AddRange(rest);
             return joined;
         }

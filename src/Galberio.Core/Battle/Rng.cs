@@ -1,4 +1,3 @@
-using System;
 using Galberio.Core.Contracts;
 
 namespace Galberio.Core.Battle

@@ -1,4 +1,3 @@
-using Galberio.Core.Catch;
 using Galberio.Core.Contracts;
 
 namespace Galberio.Core.Battle

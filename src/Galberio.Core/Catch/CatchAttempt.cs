@@ -1,4 +1,3 @@
-using Galberio.Core;
 using Galberio.Core.Contracts;
 
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Galberio.Core.Battle;
 using Galberio.Core.Contracts;
 using Galberio.Core.Model;

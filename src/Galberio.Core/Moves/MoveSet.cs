@@ -254,8 +254,7 @@ public static class MoveSet
     ];
 
     /// <summary>The moves a player may select — everything except Comeback (catalog §5).</summary>
-    public static readonly IReadOnlyList<Move> Selectable = System.Linq.Enumerable.ToArray(
-        System.Linq.Enumerable.Where(All, m => !m.Id.Equals(Lastbreath)));
+    public static readonly IReadOnlyList<Move> Selectable = All.Where(m => !m.Id.Equals(Lastbreath)).ToArray();
 
     /// <summary>
     /// A baseline grid attack (catalog §2/§4): 100% accuracy, 15 PP, the tier's power, priority 0

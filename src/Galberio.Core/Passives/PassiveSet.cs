@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Galberio.Core.Contracts;
-using Galberio.Core.Passives;
 
 namespace Galberio.Core.Passives
 {
@@ -84,7 +83,7 @@ namespace Galberio.Core.Passives
 		/// Items, or ToDictionary would run on lists not yet built. ToDictionary throws on a
 		/// repeated Id, so every entry needs a distinct id.
 		/// </summary>
-		static readonly System.Collections.Generic.Dictionary<AbilityId, Ability> AbilityById = Abilities.ToDictionary(a => a.Id);
-		static readonly System.Collections.Generic.Dictionary<ItemId, HeldItem> ItemById = Items.ToDictionary(i => i.Id);
+		static readonly Dictionary<AbilityId, Ability> AbilityById = Abilities.ToDictionary(a => a.Id);
+		static readonly Dictionary<ItemId, HeldItem> ItemById = Items.ToDictionary(i => i.Id);
 	}
 }

@@ -1,4 +1,3 @@
-using Galberio.Core.Battle;
 using Galberio.Core.Contracts;
 
 namespace Galberio.Core.Zones;
