@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace Galberio.Core.Model
 {
     /// <summary>
-    /// The format catalogue (Master Spec §10.1, System Breakdown
-    /// §6.o).
+    /// The format catalogue.
     /// </summary>
     public static class Formats
     {

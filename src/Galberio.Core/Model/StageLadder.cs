@@ -5,8 +5,7 @@ using Galberio.Core.Contracts;
 namespace Galberio.Core.Model
 {
     /// <summary>
-    /// The guaranteed stage-ladder budgets (Master Spec §4.2,
-    /// System Breakdown §1.j) and the tolerance rule (§4.2, §7.a).
+    /// The guaranteed stage-ladder budgets and the tolerance rule.
     /// </summary>
     public static class StageLadder
     {
@@ -22,7 +21,7 @@ namespace Galberio.Core.Model
         /// <summary>A two-Pokémon line's first trainer, and every elite-two line's elites.</summary>
         public const int FirstOfTwo = 410;
 
-        /// <summary>An elite-two line's elites together total this much (§4.2.b).</summary>
+        /// <summary>An elite-two line's elites together total this much.</summary>
         public const int EliteTotal = 500;
 
         /// <summary>
@@ -49,7 +48,7 @@ namespace Galberio.Core.Model
 
         /// <summary>
         /// True when the species' BST sits within ±5 of the budget for
-        /// the encounter it's filling. The §7.a check and the generator
+        /// the encounter it's filling. The budget check and the generator
         /// both lean on this one place.
         /// </summary>
         public static bool Respects(Species species, int position, int lineLength) =>
@@ -57,8 +56,7 @@ namespace Galberio.Core.Model
 
         /// <summary>
         /// Whether a species' exact type combination is unique among
-        /// the roster's elites — every roleset must be distinct
-        /// (§3.2.b).
+        /// the roster's elites — every roleset must be distinct.
         /// </summary>
         public static bool IsDistinctEnoughForElite(Species species, IEnumerable<Species> roster)
         {

@@ -11,7 +11,7 @@ namespace Galberio.Core.Moves;
 /// </summary>
 public static class MoveSet
 {
-    // The grid's baseline numbers (catalog §2/§4): full accuracy, the standard pool.
+    // The grid's baseline numbers: full accuracy, the standard pool.
     private const int BaselineAccuracy = 100;
     /// <summary>
     /// Every grid attack gets this pool through Attack, so changing it retunes all 48 grid cells at
@@ -56,7 +56,7 @@ public static class MoveSet
     public static readonly MoveId Snapstrike = new(20);
 
     // --- The attack grid: one per (type, Physical/Special, power tier), at canonical power,
-    // 100% accuracy, 15 PP (catalog §2).
+    // 100% accuracy, 15 PP.
     public static readonly MoveId Emberjab = new(101);       // Pyre, Physical, Lesser
     /// <summary>
     /// The Middling block uses ids 2xx and the Lesser block ids 1xx, with the last two digits
@@ -111,10 +111,10 @@ public static class MoveSet
     public static readonly MoveId Auraflux = new(216);       // Aether, Special, Middling
     // Aetherbeam (16) is Aether, Special, Greater.
 
-    // Comeback (catalog §5): the deliberately off-grid move.
+    // Comeback: the deliberately off-grid move.
     public static readonly MoveId Lastbreath = new(99);
 
-    // The 14 type-signature moves (catalog §3): one-offs off the baseline grid with an effect;
+    // The 14 type-signature moves: one-offs off the baseline grid with an effect;
     // the attacking ones sit one notch above it (Middling attack power). All keep the short PP pool.
     public static readonly MoveId Slagward = new(301);       // Pyre, Physical: Defense +1 (self).
     /// <summary>
@@ -146,7 +146,7 @@ public static class MoveSet
     public static readonly MoveId Eclipsecall = new(314);    // Umbra, Status: inflict Rime, 90% accuracy.
 
     /// <summary>
-    /// The attack-power tier curve (catalog §4): Lesser 50 / Middling 65 / Greater 80.
+    /// The attack-power tier curve: Lesser 50 / Middling 65 / Greater 80.
     /// The one place the curve's numbers live.
     /// </summary>
     public static int PowerOf(MoveTier tier) => tier switch
@@ -157,11 +157,11 @@ public static class MoveSet
     };
 
     /// <summary>
-    /// Every move the game has. Selectable excludes the forced Comeback move (§5).
+    /// Every move the game has. Selectable excludes the forced Comeback move.
     /// </summary>
     public static readonly IReadOnlyList<Move> All =
     [
-        // The attack grid (catalog §2): Physical then Special, each in type order Pyre, Tide,
+        // The attack grid: Physical then Special, each in type order Pyre, Tide,
         // Verdant, Stone, Gale, Spark, Umbra, Aether; each type Lesser/Middling/Greater.
         Attack(Emberjab, "Emberjab", TypeId.Pyre, MoveCategory.Physical, MoveTier.Lesser),
         Attack(Scorchclaw, "Scorchclaw", TypeId.Pyre, MoveCategory.Physical, MoveTier.Middling),
@@ -219,7 +219,7 @@ public static class MoveSet
         new Move(Mend, "Mend", TypeId.Verdant, MoveCategory.Status, 0, Move.NeverMisses, 10, 0,
             [new HealPercent(MendPercent)]),
         new Move(Snapstrike, "Snapstrike", TypeId.Gale, MoveCategory.Physical, 40, 100, 20, 1),
-        // The 14 type-signature moves (catalog §3): attacks one notch above the grid (attack power
+        // The 14 type-signature moves: attacks one notch above the grid (attack power
         // SignaturePower) with an effect, short PP.
         new Move(Slagward, "Slagward", TypeId.Pyre, MoveCategory.Physical, SignaturePower, 100,
             SignaturePp, 0, [new ChangeStatStage(EffectTarget.Self, StatId.Defense, +1, 100)]),
@@ -253,11 +253,11 @@ public static class MoveSet
             [new RecoilPercent(25)], SelfFaintsOnHit: true)
     ];
 
-    /// <summary>The moves a player may select — everything except Comeback (catalog §5).</summary>
+    /// <summary>The moves a player may select — everything except Comeback.</summary>
     public static readonly IReadOnlyList<Move> Selectable = All.Where(m => !m.Id.Equals(Lastbreath)).ToArray();
 
     /// <summary>
-    /// A baseline grid attack (catalog §2/§4): 100% accuracy, 15 PP, the tier's power, priority 0
+    /// A baseline grid attack: 100% accuracy, 15 PP, the tier's power, priority 0
     /// and no effect.
     /// </summary>
     private static Move Attack(MoveId id, string name, TypeId type, MoveCategory category, MoveTier tier)
@@ -334,13 +334,13 @@ public static class MoveSet
         _ => MoveTier.Greater,
     };
 
-    /// <summary>The grid move for a type + category + tier (catalog §2) — what the derivation rule reads.</summary>
+    /// <summary>The grid move for a type + category + tier — what the derivation rule reads.</summary>
     public static MoveId At(TypeId type, MoveCategory category, MoveTier tier)
         => Grid[Cell(type, category, tier)];
 
     /// <summary>
     /// True for the baseline grid moves (Physical/Special, priority 0, no effect) — the moves a
-    /// species may derive or be a candidate for (catalog §6).
+    /// species may derive or be a candidate for.
     /// </summary>
     public static bool TryTierOf(MoveId id, out MoveTier tier)
     {

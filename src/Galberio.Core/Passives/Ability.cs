@@ -3,7 +3,7 @@ using Galberio.Core.Contracts;
 
 namespace Galberio.Core.Passives;
 
-// Ability — the passive trait every beast has (FORMULAS §6).
+// Ability — the passive trait every beast has.
 //   - A beast carries exactly one ability for its whole life.
 //   - Abilities are data: a list of passive effects.
 //   - Two abilities are equal when their ids are equal.

@@ -3,7 +3,7 @@ using Galberio.Core.Contracts;
 
 namespace Galberio.Core.Passives;
 
-// HeldItem — the single item a beast starts a battle holding (FORMULAS §5).
+// HeldItem — the single item a beast starts a battle holding.
 // Mirrors Ability: a beast carries at most one item for a battle, and its
 // Effects are the same passive effects an ability uses.
 // Two items are equal when their ids are equal.
